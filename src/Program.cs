@@ -47,7 +47,7 @@ Without arguments the wizard opens. Command line:
   NVSlim --unblock-hosts            remove the telemetry hosts block again
   NVSlim --gpuinfo                  graphics card details (GPU-Z style window)
   NVSlim --furmark                  start FurMark 1 (or open its download page)
-  NVSlim --memtest                  video memory test (memtest_vulkan, downloaded on first use)
+  NVSlim --memtest                  video memory test (memtest_vulkan, or open its download page)
 {1}
 Exit codes: 0 done, 1 error, 2 wrong arguments, 1223 cancelled.";
 
@@ -131,12 +131,12 @@ Exit codes: 0 done, 1 error, 2 wrong arguments, 1223 cancelled.";
             }
             catch (Exception e)
             {
-                // Any exception gives exit code 1, with a message box only while Log.Console is
-                // still false.
+                // An ArgumentException (wrong arguments) gives exit code 2, any other exception 1,
+                // with a message box only while Log.Console is still false.
                 Log.Write("Error: " + e.Message);
                 if (!Log.Console)
                     MessageBox.Show(e.Message, "NVSlim", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                return 1;
+                return e is ArgumentException ? 2 : 1;
             }
         }
 

@@ -1,0 +1,1 @@
+namespace NVSlim { internal class Hosts {} }
