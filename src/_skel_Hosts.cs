@@ -1,1 +1,0 @@
-namespace NVSlim { internal class Hosts {} }
