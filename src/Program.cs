@@ -89,7 +89,7 @@ Exit codes: 0 done, 1 error, 2 wrong arguments, 1223 cancelled.";
                 if (a.Has("--install-package"))
                 {
                     if (!a.Has("--silent")) return InstallForm.RunFolder(a.Value("--install-package"));
-                    AttachConsole(-1);
+                    try { AttachConsole(-1); } catch (Exception) { }   // no kernel32 outside Windows
                     Log.Console = true;
                     // The confirmation callback returns true for every message, so each question
                     // the installer asks is accepted.
@@ -97,7 +97,7 @@ Exit codes: 0 done, 1 error, 2 wrong arguments, 1223 cancelled.";
                         msg => true, CancellationToken.None));
                 }
 
-                AttachConsole(-1);
+                try { AttachConsole(-1); } catch (Exception) { }
                 Console.WriteLine();
                 // From here on Log writes to the console, and the catch block below shows no
                 // message box.
