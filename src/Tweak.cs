@@ -1,13 +1,15 @@
 /*
- * One switch on the Tweaks page and what it does to a package. Build changes the unpacked driver
- * at build time; Pre and Post name steps that the installer runs before and after setup.
- * Unavailable gives a reason why a package can't take the tweak, or null. Signing marks tweaks
- * that change driver files, so the package has to be re-signed. TweakList holds them in page and
- * build order.
+ * One switch on the Tweaks page and what it does to a package, and TweakList, which holds every
+ * tweak in page and build order. Build changes the unpacked NVIDIA driver at build time (files,
+ * setup.cfg, setup arguments, steps) and sets NeedsSigning when it changes driver files; Pre and
+ * Post name one step each that the installer runs before and after setup, and are all an AMD
+ * package takes from a tweak marked Amd. Unavailable gives a reason why a package can't take the
+ * tweak, or null. Signing marks tweaks whose Build changes driver files, for the page's Help text.
  */
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace NVSlim
 {
@@ -21,45 +23,79 @@ namespace NVSlim
 
     internal static class TweakList
     {
+        // Ordinary tweaks first, then the expert ones, in the order the page shows and the build
+        // applies them. noreboot gets no row of its own: the page's reboot box stands for it.
         public static readonly Tweak[] All =
         {
-            new Tweak { Id = "unattended", Title = "Install without questions", Default = true, Amd = true,
-                Help = "Setup runs silently with the package's choices.", Build = c => c.SetupArgs.Add("-s") },
-            new Tweak { Id = "noreboot", Title = "Don't restart after installing", Default = true,
-                Help = "Setup does not restart Windows by itself.", Build = c => c.SetupArgs.Add("-noreboot") },
+            new Tweak { Id = "unattended", Title = "Unattended installation", Default = true, Amd = true,
+                Help = "The driver installs silently, without NVIDIA's or AMD's setup windows and questions.",
+                Build = c => c.SetupArgs.Add("-s") },
+            new Tweak { Id = "noreboot", Title = "No automatic reboot", Default = true,
+                Help = "Setup does not restart Windows by itself; restart when it suits you.",
+                Build = c => c.SetupArgs.Add("-noreboot") },
             new Tweak { Id = "clean", Title = "Clean installation", Amd = true,
-                Help = "Removes the previous driver's settings before installing.", Build = c => c.SetupArgs.Add("-clean") },
-            new Tweak { Id = "notelemetry", Title = "No telemetry", Default = true,
-                Help = "Leaves the telemetry parts out of the package." },
-            new Tweak { Id = "ondemand", Title = "NVIDIA services on demand",
-                Help = "The NVIDIA services start only when the control panel or app is opened.", Post = "ondemand" },
-            new Tweak { Id = "removecert", Title = "Remove the signing certificate after install", Default = true, Expert = true,
-                Help = "Takes NVSlim's certificate out of the machine's stores once the driver is installed." },
-            new Tweak { Id = "pciids", Title = "Add PCI device ids", Expert = true, Signing = true,
-                Help = "Adds devices to the driver's INF as new=existing device id pairs.",
+                Help = "Removes the installed driver and its settings before the new one is installed.",
+                Build = c => { c.SetupArgs.Add("-clean"); c.PreSteps.Add("unlock-state"); } },
+            new Tweak { Id = "notelemetry", Title = "Remove telemetry", Default = true, Amd = true,
+                Help = "Leaves NVIDIA's telemetry (NvTelemetry) or AMD's User Experience Program out of the package, even when a component asks for it.",
+                Unavailable = p => p.Get("NvTelemetry") == null ? "the package has no telemetry part" : null,
+                Build = c => c.Pkg.Remove(new[] { "NvTelemetry" }) },
+            new Tweak { Id = "removecert", Title = "Remove the signing certificate after installation", Default = true,
+                Help = "A package whose driver files a tweak changed is signed with a certificate made for it. This takes that certificate out of Windows' certificate stores again once the driver is installed." },
+            new Tweak { Id = "ondemand", Title = "Start NVIDIA services only when needed",
+                Help = "Sets the NVIDIA container services to manual start and adds Start menu and desktop context menu entries that start them, open the NVIDIA Control Panel or App, and stop them when it is closed.",
+                Post = "ondemand" },
+            new Tweak { Id = "containerls", Title = "Disable NVIDIA Display Container LS", Expert = true,
+                Help = "Disables the NVDisplay.ContainerLocalSystem service after installation. The NVIDIA Control Panel and the NVIDIA App no longer open; the driver itself works.",
+                Post = "containerls" },
+            new Tweak { Id = "msi", Title = "Enable MSI mode (Message Signaled Interrupts)", Expert = true,
+                Help = "Switches the graphics card to message signaled interrupts and sets its interrupt priority after installation. Takes effect after a restart.",
+                Post = "msi" },
+            new Tweak { Id = "pciids", Title = "Add PCI device IDs", Expert = true, Signing = true,
+                Help = "Adds device IDs to the driver's INF as new=existing pairs (for example 2704=2684): the card with the new ID gets the entries of the existing one. Separate pairs with commas or spaces.",
                 Unavailable = p => Directory.GetFiles(p.Root, "*.inf", SearchOption.AllDirectories).Length == 0 ? "the package has no INF" : null,
                 Build = AddPciIds },
+            new Tweak { Id = "nvcp", Title = "Prefer maximum performance (global 3D setting)", Expert = true,
+                Help = "After installation, sets the global \"Power management mode\" of the NVIDIA Control Panel to \"Prefer maximum performance\", so the card does not clock down under load.",
+                Post = "nvcp" },
         };
 
         public static Tweak Get(string id)
         {
-            return All.First(t => t.Id == id);
+            return All.FirstOrDefault(t => t.Id == id);
         }
 
-        // Every INF line naming an existing device id is repeated with the new id, so the driver
-        // installs on that device too.
+        // Each INF line naming PCI\VEN_10DE&DEV_<existing> is followed by a copy naming the new id,
+        // so the driver installs on that device with the existing one's settings; the changed INF no
+        // longer matches its catalog, hence NeedsSigning.
         private static void AddPciIds(BuildContext c)
         {
-            var pairs = (c.Opt.ExtraPciIds ?? "").Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(p => p.Split('=')).Where(p => p.Length == 2).ToList();
-            if (pairs.Count == 0) return;
-            foreach (var inf in Directory.GetFiles(c.Pkg.Root, "*.inf", SearchOption.AllDirectories))
+            var pairs = c.Opt.ExtraPciIds.Split(new[] { ',', ';', ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(p => p.ToUpperInvariant().Split('=')).ToList();
+            foreach (var bad in pairs.Where(p => p.Length != 2 || !p.All(x => Regex.IsMatch(x, "^[0-9A-F]{4}$"))))
+                Log.Write("  ignored \"" + string.Join("=", bad) + "\" (expected new=existing, four hex digits each)");
+            pairs = pairs.Where(p => p.Length == 2 && p.All(x => Regex.IsMatch(x, "^[0-9A-F]{4}$"))).ToList();
+            foreach (string inf in Directory.GetFiles(c.Pkg.Root, "*.inf", SearchOption.AllDirectories))
             {
-                var lines = File.ReadAllLines(inf).ToList();
-                var added = lines.SelectMany(l => pairs.Where(p => l.IndexOf("DEV_" + p[1].Trim(), StringComparison.OrdinalIgnoreCase) >= 0)
-                    .Select(p => new { At = l, New = l.Replace("DEV_" + p[1].Trim(), "DEV_" + p[0].Trim().ToUpperInvariant()) })).ToList();
-                foreach (var a in added) lines.Insert(lines.IndexOf(a.At) + 1, a.New);
-                if (added.Count > 0) { File.WriteAllLines(inf, lines); c.NeedsSigning = true; }
+                string text = File.ReadAllText(inf), result = text;
+                foreach (var p in pairs)
+                {
+                    int n = 0;
+                    result = Regex.Replace(result, @"^[^\r\n]*PCI\\VEN_10DE&DEV_" + p[1] + @"(?![0-9A-F])[^\r\n]*(\r?\n|$)", m =>
+                    {
+                        string line = m.Value.TrimEnd('\r', '\n');
+                        string added = Regex.Replace(line, @"(PCI\\VEN_10DE&DEV_)" + p[1], "${1}" + p[0], RegexOptions.IgnoreCase);
+                        // A line already there for the new id is not added twice.
+                        if (result.IndexOf(added, StringComparison.OrdinalIgnoreCase) >= 0) return m.Value;
+                        n++;
+                        string end = m.Groups[1].Value;
+                        return line + (end.Length > 0 ? end : "\r\n") + added + end;
+                    }, RegexOptions.Multiline | RegexOptions.IgnoreCase);
+                    if (n > 0) Log.Write("  " + inf.Substring(c.Pkg.Root.Length).TrimStart('\\') + ": " + p[0] + " as " + p[1] + " (" + n + " lines)");
+                }
+                if (result == text) continue;
+                DriverPackage.WriteSame(inf, text, result);
+                c.NeedsSigning = true;
             }
         }
     }
