@@ -109,7 +109,7 @@ namespace NVSlim
                 // when a removed part lives there.
                 if (dir != null && Directory.Exists(dir) && !dir.EndsWith("\\Display", StringComparison.OrdinalIgnoreCase) && !dir.EndsWith("WT6A_INF", StringComparison.OrdinalIgnoreCase))
                 {
-                    Log.Write("Removing " + p.Name + " (" + dir.Substring(Root.Length).TrimStart('\\') + ")");
+                    Log.Write("Removing " + p.Name + " (" + dir.Substring(Root.Length).TrimStart('\\', '/') + ")");
                     Paths.DeleteTree(dir);
                 }
                 // The part leaves Parts even when no folder was deleted, so Commands no longer
@@ -140,7 +140,7 @@ namespace NVSlim
                 var disp = Path.Combine(Root, "Packages\\Drivers\\Display\\WT6A_INF");
                 // This is the app's path relative to WT6A_INF, such as folder\ccc2_install.exe,
                 // which is the form in which an INF names it among its source files.
-                string app = AppInstaller.Substring(disp.Length).TrimStart('\\');
+                string app = AppInstaller.Substring(disp.Length).TrimStart('\\', '/');
                 // If any INF in WT6A_INF names that file as a source file, deleting it would leave
                 // the INF referring to a missing file, so the file is kept and KeptAppFile is set.
                 if (Directory.GetFiles(disp, "*.inf").Any(inf => Support.SourceFiles(inf).Contains(app, StringComparer.OrdinalIgnoreCase)))

@@ -73,7 +73,7 @@ namespace NVSlim
                         // Extract checks after unpacking.
                         var e = new Entry
                         {
-                            Path = files[i].Substring(folder.Length).TrimStart('\\'),
+                            Path = files[i].Substring(folder.Length).TrimStart('\\', '/'),
                             Offset = outf.Position,
                             Size = new FileInfo(files[i]).Length
                         };

@@ -392,13 +392,13 @@ namespace NVSlim
             // exists. Relative paths come from cutting off the source prefix and its leading
             // backslash.
             foreach (string d in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
-                Directory.CreateDirectory(Path.Combine(to, d.Substring(from.Length).TrimStart('\\')));
+                Directory.CreateDirectory(Path.Combine(to, d.Substring(from.Length).TrimStart('\\', '/')));
             foreach (string f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
             {
                 // Cancellation is checked before each file and not while directories are created.
                 // Existing files are overwritten.
                 cancel.ThrowIfCancellationRequested();
-                File.Copy(f, Path.Combine(to, f.Substring(from.Length).TrimStart('\\')), true);
+                File.Copy(f, Path.Combine(to, f.Substring(from.Length).TrimStart('\\', '/')), true);
             }
         }
 

@@ -129,7 +129,7 @@ namespace NVSlim
       pk.Title = expand(title.Success ? title.Groups[1].Value : "");
       // Stored relative to root so Path() can rebuild it; for example, root C:\pkg and file
       // C:\pkg\A\a.nvi give A\a.nvi.
-      pk.NviFile = file.Substring(root.Length).TrimStart('\\');
+      pk.NviFile = file.Substring(root.Length).TrimStart('\\', '/');
       // A title that still holds a placeholder after expansion falls back to the name.
       if (pk.Title.Contains("${{")) pk.Title = pk.Name;
 
@@ -164,7 +164,7 @@ namespace NVSlim
         // root.
         if (string.Equals(dir, Root.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) { Log.Write("Removing " + p.Name + " (" + p.NviFile + ")"); File.Delete(nvi); continue; }
 
-        Log.Write("Removing " + p.Name + " (" + dir.Substring(Root.Length).TrimStart('\\') + ")");
+        Log.Write("Removing " + p.Name + " (" + dir.Substring(Root.Length).TrimStart('\\', '/') + ")");
 
         // files setup.cfg lists have to stay
         List<string> keep = ManifestFiles().Where(f => f.StartsWith(dir + "\\", StringComparison.OrdinalIgnoreCase)).ToList();

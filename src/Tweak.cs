@@ -91,7 +91,7 @@ namespace NVSlim
                         string end = m.Groups[1].Value;
                         return line + (end.Length > 0 ? end : "\r\n") + added + end;
                     }, RegexOptions.Multiline | RegexOptions.IgnoreCase);
-                    if (n > 0) Log.Write("  " + inf.Substring(c.Pkg.Root.Length).TrimStart('\\') + ": " + p[0] + " as " + p[1] + " (" + n + " lines)");
+                    if (n > 0) Log.Write("  " + inf.Substring(c.Pkg.Root.Length).TrimStart('\\', '/') + ": " + p[0] + " as " + p[1] + " (" + n + " lines)");
                 }
                 if (result == text) continue;
                 DriverPackage.WriteSame(inf, text, result);
