@@ -1,0 +1,80 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using NUnit.Framework;
+
+namespace NVSlim.Tests
+{
+    // The command-line jobs, run as a user runs them: NVSlim.exe under Mono, with the stand-ins of
+    // stubs/ on PATH keeping their state in a folder of the test's own.
+    public class Jobs
+    {
+        static readonly string Repo = Path.GetFullPath(Path.Combine(TestContext.CurrentContext.TestDirectory, "../../../.."));
+        string work;
+
+        [SetUp]
+        public void MakeWork()
+        {
+            work = Path.Combine(Path.GetTempPath(), "nvslim-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(work);
+        }
+
+        [TearDown]
+        public void DropWork() { Directory.Delete(work, true); }
+
+        int Run(string args, out string output)
+        {
+            var psi = new ProcessStartInfo("mono", "\"" + typeof(Installer).Assembly.Location + "\" " + args)
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            psi.EnvironmentVariables["PATH"] = Path.Combine(Repo, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
+            psi.EnvironmentVariables["NVSLIM_STUB_STATE"] = Path.Combine(work, "state");
+            psi.EnvironmentVariables["NVSLIM_WEB_ROOT"] = "http://127.0.0.1:9";
+            using (var p = Process.Start(psi))
+            {
+                var err = p.StandardError.ReadToEndAsync();
+                output = p.StandardOutput.ReadToEnd() + err.Result;
+                p.WaitForExit();
+                return p.ExitCode;
+            }
+        }
+
+        string Build(string args)
+        {
+            string output;
+            Assert.AreEqual(0, Run("--build --folder \"" + Path.Combine(Repo, "tests/data/driver") + "\" --output folder --out \"" + Path.Combine(work, "out") + "\" " + args, out output), output);
+            return Directory.GetDirectories(Path.Combine(work, "out")).Single();
+        }
+
+        [Test]
+        public void BuildWithTweaksThenSilentInstallRunsSetupAndSteps()
+        {
+            File.WriteAllText(Path.Combine(work, "preset.json"),
+                "{\"Tweaks\":{\"unattended\":true,\"clean\":true,\"notelemetry\":true,\"containerls\":true,\"pciids\":true},\"ExtraPciIds\":\"2705=2684\"}");
+            string pkg = Build("--pci 2705 --preset \"" + Path.Combine(work, "preset.json") + "\"");
+            Assert.IsFalse(Directory.Exists(Path.Combine(pkg, "NvTelemetry")));
+            StringAssert.DoesNotContain("NvTelemetry", File.ReadAllText(Path.Combine(pkg, "setup.cfg")));
+            StringAssert.Contains(@"PCI\VEN_10DE&DEV_2705", File.ReadAllText(Path.Combine(pkg, "Display.Driver/nv_disp.inf")));
+            var info = Json.Read<PackageInfo>(File.ReadAllText(Path.Combine(pkg, PackageInfo.FileName)));
+            CollectionAssert.AreEqual(new[] { "-s", "-clean" }, info.SetupArgs);
+            CollectionAssert.AreEqual(new[] { "unlock-state" }, info.PreSteps);
+            CollectionAssert.Contains(info.PostSteps, "containerls");
+
+            string output;
+            Assert.AreEqual(0, Run("--install-package \"" + pkg + "\" --silent", out output), output);
+            var installed = Json.Parse(File.ReadAllText(Path.Combine(work, "state/nvidia-driver.json")));
+            Assert.AreEqual("560.94", installed["version"]);
+            CollectionAssert.AreEqual(new object[] { "-s", "-clean" }, (object[])installed["args"]);
+            StringAssert.Contains("\"start\": \"disabled\"", File.ReadAllText(Path.Combine(work, "state/sc.json")));
+        }
+
+        [Test]
+        public void BuildForACardTheDriverLacksFailsAndBadPciIdIsAUsageError()
+        {
+            string output;
+            Assert.AreEqual(1, Run("--build --pci 1234 --folder \"" + Path.Combine(Repo, "tests/data/driver") + "\" --output folder --out \"" + work + "\"", out output));
+            StringAssert.Contains("does not support", output);
+            Assert.AreEqual(2, Run("--build --pci zz --folder \"" + Path.Combine(Repo, "tests/data/driver") + "\"", out output));
+        }
+    }
+}
