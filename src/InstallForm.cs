@@ -39,6 +39,8 @@ namespace NVSlim
                 {
                     if (payload != null)
                         Archive.Extract(payload, dir, (done, total) => f.BeginInvoke(new Action(() => { if (total > 0) bar.Value = (double)done / total; })), CancellationToken.None);
+                    // The payload keeps no Unix file modes: under Mono the extracted programs are made runnable.
+                    if (payload != null && Environment.OSVersion.Platform == PlatformID.Unix) Installer.Run("chmod", "-R u+x \"" + dir + "\"", true);
                     f.BeginInvoke(new Action(() => bar.Busy = true));
                     code = Installer.Install(dir, m => (bool)f.Invoke(new Func<bool>(() =>
                         MessageBox.Show(f, m, "NVSlim", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)), CancellationToken.None);
