@@ -23,14 +23,19 @@ namespace NVSlim.Tests
         [TearDown]
         public void DropWork() { Directory.Delete(work, true); }
 
-        int Run(string args, out string output)
+        ProcessStartInfo Mono(string exe, string args, bool redirect)
         {
-            var psi = new ProcessStartInfo("mono", "\"" + typeof(Installer).Assembly.Location + "\" " + args)
-            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
+            { UseShellExecute = false, RedirectStandardOutput = redirect, RedirectStandardError = redirect };
             psi.EnvironmentVariables["PATH"] = Path.Combine(Repo, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
             psi.EnvironmentVariables["NVSLIM_STUB_STATE"] = Path.Combine(work, "state");
             psi.EnvironmentVariables["NVSLIM_WEB_ROOT"] = "http://127.0.0.1:9";
-            using (var p = Process.Start(psi))
+            return psi;
+        }
+
+        int Run(string args, out string output)
+        {
+            using (var p = Process.Start(Mono(typeof(Installer).Assembly.Location, args, true)))
             {
                 var err = p.StandardError.ReadToEndAsync();
                 output = p.StandardOutput.ReadToEnd() + err.Result;
@@ -66,6 +71,23 @@ namespace NVSlim.Tests
             Assert.AreEqual("560.94", installed["version"]);
             CollectionAssert.AreEqual(new object[] { "-s", "-clean" }, (object[])installed["args"]);
             StringAssert.Contains("\"start\": \"disabled\"", File.ReadAllText(Path.Combine(work, "state/sc.json")));
+        }
+
+        [Test]
+        public void SavedSetupExeStartedByItselfInstallsItsPayload()
+        {
+            string output;
+            Assert.AreEqual(0, Run("--build --pci 2684 --folder \"" + Path.Combine(Repo, "tests/data/driver") + "\" --output exe --out \"" + Path.Combine(work, "out") + "\"", out output), output);
+            string exe = Directory.GetFiles(Path.Combine(work, "out"), "*-setup.exe").Single();
+            Assert.IsTrue(Archive.HasPayload(exe));
+            // The install window stays open when done; the test waits for the setup's work and closes it.
+            string installed = Path.Combine(work, "state/nvidia-driver.json");
+            using (var p = Process.Start(Mono(exe, "", false)))
+            {
+                for (int i = 0; i < 60 && !File.Exists(installed); i++) System.Threading.Thread.Sleep(500);
+                if (!p.HasExited) p.Kill();
+            }
+            Assert.AreEqual("560.94", Json.Parse(File.ReadAllText(installed))["version"]);
         }
 
         [Test]
