@@ -160,9 +160,14 @@ NVSlim --uninstall           remove entries, services back to automatic
 
         static bool Exists(string name)
         {
-            // Compared ignoring case against every installed service.
-            return ServiceController.GetServices().Any(s =>
-                string.Equals(s.ServiceName, name, StringComparison.OrdinalIgnoreCase));
+            // Compared ignoring case against every installed service; where the service list
+            // can't be read (Mono has no ServiceController), sc.exe is asked instead.
+            try
+            {
+                return ServiceController.GetServices().Any(s =>
+                    string.Equals(s.ServiceName, name, StringComparison.OrdinalIgnoreCase));
+            }
+            catch (NotImplementedException) { return Installer.Run("sc.exe", "query " + name, true) == 0; }
         }
 
         // Interactive users gain rights to start, stop and query the service; the rest is unchanged.
