@@ -30,6 +30,7 @@ namespace NVSlim.Tests
             psi.EnvironmentVariables["PATH"] = Path.Combine(Repo, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
             psi.EnvironmentVariables["NVSLIM_STUB_STATE"] = Path.Combine(work, "state");
             psi.EnvironmentVariables["NVSLIM_WEB_ROOT"] = "http://127.0.0.1:9";
+            psi.EnvironmentVariables["SystemRoot"] = Path.Combine(Repo, "stubs");
             return psi;
         }
 
@@ -88,6 +89,20 @@ namespace NVSlim.Tests
                 if (!p.HasExited) p.Kill();
             }
             Assert.AreEqual("560.94", Json.Parse(File.ReadAllText(installed))["version"]);
+        }
+
+        [Test]
+        public void BuildFromADriverInstallerUnpacksItsArchive()
+        {
+            // An installer as NVIDIA ships it: a Windows executable with the driver's 7z archive after it.
+            string archive = Path.Combine(work, "driver.7z"), installer = Path.Combine(work, "560.94-desktop-win10-win11-64bit-international-dch-whql.exe");
+            using (var p = Process.Start(new ProcessStartInfo("bsdtar", "--format 7zip -L -cf \"" + archive + "\" -C \"" + Path.Combine(Repo, "tests/data/driver") + "\" .") { UseShellExecute = false }))
+                p.WaitForExit();
+            File.WriteAllBytes(installer, File.ReadAllBytes(typeof(Installer).Assembly.Location).Concat(File.ReadAllBytes(archive)).ToArray());
+            string output;
+            Assert.AreEqual(0, Run("--build --pci 2684 --file \"" + installer + "\" --output folder --out \"" + Path.Combine(work, "out") + "\"", out output), output);
+            string pkg = Directory.GetDirectories(Path.Combine(work, "out")).Single();
+            Assert.IsTrue(File.Exists(Path.Combine(pkg, "Display.Driver/nv_disp.inf")));
         }
 
         [Test]
