@@ -65,6 +65,16 @@ namespace NVSlim
             }
         }
 
+        // Mono has no System folder: %SystemRoot%\System32 is used instead.
+        private static string SystemFolder
+        {
+            get
+            {
+                var sys = Environment.GetFolderPath(Environment.SpecialFolder.System);
+                return sys != "" ? sys : Path.Combine(Environment.GetEnvironmentVariable("SystemRoot") ?? "", "System32");
+            }
+        }
+
         /// <summary>Installs the package in dir; confirm answers the questions on the way (false
         /// cancels with 1223). Returns the setup's exit code.</summary>
         public static int Install(string dir, Func<string, bool> confirm, CancellationToken cancel)
@@ -77,7 +87,7 @@ namespace NVSlim
             int code = 0;
             if (info.Vendor == "amd")
             {
-                var sys = Environment.GetFolderPath(Environment.SpecialFolder.System);
+                var sys = SystemFolder;
                 foreach (var c in info.Commands)
                 {
                     cancel.ThrowIfCancellationRequested();
@@ -161,7 +171,7 @@ namespace NVSlim
             var args = "/Online /Add-ProvisionedAppxPackage /PackagePath:\"" + apps[0] + "\""
                 + string.Concat(apps.Skip(1).Select(d => " /DependencyPackagePath:\"" + d + "\""))
                 + (license != null ? " /LicensePath:\"" + license + "\"" : " /SkipLicense");
-            Log.Write("  dism " + args + " → " + Run("dism.exe", args, true));
+            Log.Write("  dism " + args + " → " + Run(Path.Combine(SystemFolder, "dism.exe"), args, true));
         }
 
         // Removes the AMD display driver packages that Windows holds (pnputil /enum-drivers lists
@@ -169,7 +179,7 @@ namespace NVSlim
         private static void RemoveAmdDrivers()
         {
             string published = null, provider = null;
-            foreach (var line in Capture("pnputil.exe", "/enum-drivers").Split('\n').Select(l => l.Trim()))
+            foreach (var line in Capture(Path.Combine(SystemFolder, "pnputil.exe"), "/enum-drivers").Split('\n').Select(l => l.Trim()))
             {
                 var colon = line.IndexOf(':');
                 if (colon < 0) continue;
@@ -179,7 +189,7 @@ namespace NVSlim
                 else if (key == "Provider Name") provider = value;
                 else if (key == "Class Name" && value == "Display" && published != null
                          && provider != null && provider.StartsWith("Advanced Micro Devices", StringComparison.OrdinalIgnoreCase))
-                    Log.Write("  pnputil /delete-driver " + published + " → " + Run("pnputil.exe", "/delete-driver " + published + " /uninstall /force", true));
+                    Log.Write("  pnputil /delete-driver " + published + " → " + Run(Path.Combine(SystemFolder, "pnputil.exe"), "/delete-driver " + published + " /uninstall /force", true));
             }
         }
 

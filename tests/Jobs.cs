@@ -106,6 +106,21 @@ namespace NVSlim.Tests
         }
 
         [Test]
+        public void AmdCleanInstallReplacesOnlyTheDisplayDriver()
+        {
+            File.WriteAllText(Path.Combine(work, "preset.json"), "{\"Vendor\":\"amd\",\"Tweaks\":{\"unattended\":true,\"clean\":true}}");
+            string output;
+            Assert.AreEqual(0, Run("--build --pci 1002:744C --preset \"" + Path.Combine(work, "preset.json") + "\" --folder \"" + Path.Combine(Repo, "tests/data/amd") + "\" --output folder --out \"" + Path.Combine(work, "out") + "\"", out output), output);
+            string pkg = Directory.GetDirectories(Path.Combine(work, "out")).Single();
+            for (int i = 0; i < 2; i++)
+                Assert.AreEqual(0, Run("--install-package \"" + pkg + "\" --silent", out output), output);
+            var classes = Json.Read<System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, string>>>(
+                File.ReadAllText(Path.Combine(work, "state/pnputil.json"))).Select(d => d["class"]).ToList();
+            Assert.AreEqual(1, classes.Count(c => c == "Display"), output);
+            Assert.AreEqual(2, classes.Count(c => c == "MEDIA"), output);
+        }
+
+        [Test]
         public void BuildForACardTheDriverLacksFailsAndBadPciIdIsAUsageError()
         {
             string output;
