@@ -7,7 +7,7 @@ export MONO_IOMAP=all
 dotnet build -nologo -v q tests/NVSlim.Tests.csproj
 runner=$(ls -d ~/.nuget/packages/nunit.consolerunner/*/tools/nunit3-console.exe | tail -1)
 set +e
-xvfb-run -a mono "$runner" tests/bin/Debug/net48/NVSlim.Tests.dll --noheader --result=tests/bin/TestResult.xml
+xvfb-run -a mono "$runner" tests/bin/Debug/net48/NVSlim.Tests.dll --inprocess --noheader --result=tests/bin/TestResult.xml
 code=$?
 set -e
 python3 - tests/bin/TestResult.xml <<'PY'
