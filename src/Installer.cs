@@ -141,6 +141,7 @@ namespace NVSlim
             using (var pci = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\PCI"))
             {
                 if (pci == null) return;
+                int level = Array.IndexOf(new[] { "", "low", "normal", "high" }, priority);
                 foreach (var dev in pci.GetSubKeyNames().Where(n => n.StartsWith("VEN_10DE&", StringComparison.OrdinalIgnoreCase)))
                     using (var devKey = pci.OpenSubKey(dev))
                         foreach (var inst in devKey.GetSubKeyNames())
@@ -150,7 +151,6 @@ namespace NVSlim
                                 var im = @"SYSTEM\CurrentControlSet\Enum\PCI\" + dev + "\\" + inst + @"\Device Parameters\Interrupt Management";
                                 using (var msi = Registry.LocalMachine.CreateSubKey(im + @"\MessageSignaledInterruptProperties"))
                                     msi.SetValue("MSISupported", 1, RegistryValueKind.DWord);
-                                int level = Array.IndexOf(new[] { "", "low", "normal", "high" }, priority);
                                 if (level > 0)
                                     using (var policy = Registry.LocalMachine.CreateSubKey(im + @"\Affinity Policy"))
                                         policy.SetValue("DevicePriority", level, RegistryValueKind.DWord);
@@ -178,8 +178,8 @@ namespace NVSlim
         // each with its published name, provider and class), before the new one is installed.
         private static void RemoveAmdDrivers()
         {
-            string published = null, provider = null;
-            foreach (var line in Capture(Path.Combine(SystemFolder, "pnputil.exe"), "/enum-drivers").Split('\n').Select(l => l.Trim()))
+            string pnputil = Path.Combine(SystemFolder, "pnputil.exe"), published = null, provider = null;
+            foreach (var line in Capture(pnputil, "/enum-drivers").Split('\n').Select(l => l.Trim()))
             {
                 var colon = line.IndexOf(':');
                 if (colon < 0) continue;
@@ -189,7 +189,7 @@ namespace NVSlim
                 else if (key == "Provider Name") provider = value;
                 else if (key == "Class Name" && value == "Display" && published != null
                          && provider != null && provider.StartsWith("Advanced Micro Devices", StringComparison.OrdinalIgnoreCase))
-                    Log.Write("  pnputil /delete-driver " + published + " → " + Run(Path.Combine(SystemFolder, "pnputil.exe"), "/delete-driver " + published + " /uninstall /force", true));
+                    Log.Write("  pnputil /delete-driver " + published + " → " + Run(pnputil, "/delete-driver " + published + " /uninstall /force", true));
             }
         }
 

@@ -71,14 +71,13 @@ namespace NVSlim
         private static void AddPciIds(BuildContext c)
         {
             var pairs = c.Opt.ExtraPciIds.Split(new[] { ',', ';', ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(p => p.ToUpperInvariant().Split('=')).ToList();
-            foreach (var bad in pairs.Where(p => p.Length != 2 || !p.All(x => Regex.IsMatch(x, "^[0-9A-F]{4}$"))))
+                .Select(p => p.ToUpperInvariant().Split('=')).ToLookup(p => p.Length == 2 && p.All(x => Regex.IsMatch(x, "^[0-9A-F]{4}$")));
+            foreach (var bad in pairs[false])
                 Log.Write("  ignored \"" + string.Join("=", bad) + "\" (expected new=existing, four hex digits each)");
-            pairs = pairs.Where(p => p.Length == 2 && p.All(x => Regex.IsMatch(x, "^[0-9A-F]{4}$"))).ToList();
             foreach (string inf in Directory.GetFiles(c.Pkg.Root, "*.inf", SearchOption.AllDirectories))
             {
                 string text = File.ReadAllText(inf), result = text;
-                foreach (var p in pairs)
+                foreach (var p in pairs[true])
                 {
                     int n = 0;
                     result = Regex.Replace(result, @"^[^\r\n]*PCI\\VEN_10DE&DEV_" + p[1] + @"(?![0-9A-F])[^\r\n]*(\r?\n|$)", m =>

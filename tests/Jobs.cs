@@ -11,6 +11,7 @@ namespace NVSlim.Tests
     public class Jobs
     {
         static readonly string Repo = Path.GetFullPath(Path.Combine(TestContext.CurrentContext.TestDirectory, "../../../.."));
+        static readonly string Driver = Path.Combine(Repo, "tests/data/driver");
         string work;
 
         [SetUp]
@@ -48,7 +49,7 @@ namespace NVSlim.Tests
         string Build(string args)
         {
             string output;
-            Assert.AreEqual(0, Run("--build --folder \"" + Path.Combine(Repo, "tests/data/driver") + "\" --output folder --out \"" + Path.Combine(work, "out") + "\" " + args, out output), output);
+            Assert.AreEqual(0, Run("--build --folder \"" + Driver + "\" --output folder --out \"" + Path.Combine(work, "out") + "\" " + args, out output), output);
             return Directory.GetDirectories(Path.Combine(work, "out")).Single();
         }
 
@@ -78,7 +79,7 @@ namespace NVSlim.Tests
         public void SavedSetupExeStartedByItselfInstallsItsPayload()
         {
             string output;
-            Assert.AreEqual(0, Run("--build --pci 2684 --folder \"" + Path.Combine(Repo, "tests/data/driver") + "\" --output exe --out \"" + Path.Combine(work, "out") + "\"", out output), output);
+            Assert.AreEqual(0, Run("--build --pci 2684 --folder \"" + Driver + "\" --output exe --out \"" + Path.Combine(work, "out") + "\"", out output), output);
             string exe = Directory.GetFiles(Path.Combine(work, "out"), "*-setup.exe").Single();
             Assert.IsTrue(Archive.HasPayload(exe));
             // The install window stays open when done; the test waits for the setup's work and closes it.
@@ -96,7 +97,7 @@ namespace NVSlim.Tests
         {
             // An installer as NVIDIA ships it: a Windows executable with the driver's 7z archive after it.
             string archive = Path.Combine(work, "driver.7z"), installer = Path.Combine(work, "560.94-desktop-win10-win11-64bit-international-dch-whql.exe");
-            using (var p = Process.Start(new ProcessStartInfo("bsdtar", "--format 7zip -L -cf \"" + archive + "\" -C \"" + Path.Combine(Repo, "tests/data/driver") + "\" .") { UseShellExecute = false }))
+            using (var p = Process.Start(new ProcessStartInfo("bsdtar", "--format 7zip -L -cf \"" + archive + "\" -C \"" + Driver + "\" .") { UseShellExecute = false }))
                 p.WaitForExit();
             File.WriteAllBytes(installer, File.ReadAllBytes(typeof(Installer).Assembly.Location).Concat(File.ReadAllBytes(archive)).ToArray());
             string output;
@@ -124,9 +125,9 @@ namespace NVSlim.Tests
         public void BuildForACardTheDriverLacksFailsAndBadPciIdIsAUsageError()
         {
             string output;
-            Assert.AreEqual(1, Run("--build --pci 1234 --folder \"" + Path.Combine(Repo, "tests/data/driver") + "\" --output folder --out \"" + work + "\"", out output));
+            Assert.AreEqual(1, Run("--build --pci 1234 --folder \"" + Driver + "\" --output folder --out \"" + work + "\"", out output));
             StringAssert.Contains("does not support", output);
-            Assert.AreEqual(2, Run("--build --pci zz --folder \"" + Path.Combine(Repo, "tests/data/driver") + "\"", out output));
+            Assert.AreEqual(2, Run("--build --pci zz --folder \"" + Driver + "\"", out output));
         }
     }
 }
