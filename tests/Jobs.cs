@@ -12,7 +12,7 @@ namespace NVSlim.Tests
     {
         static readonly string Repo = Path.GetFullPath(Path.Combine(TestContext.CurrentContext.TestDirectory, "../../../.."));
         static readonly string Driver = Path.Combine(Repo, "tests/data/driver");
-        string work;
+        string work, webRoot = "http://127.0.0.1:9";
 
         [SetUp]
         public void MakeWork()
@@ -27,10 +27,11 @@ namespace NVSlim.Tests
         ProcessStartInfo Mono(string exe, string args, bool redirect)
         {
             var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
-            { UseShellExecute = false, RedirectStandardOutput = redirect, RedirectStandardError = redirect };
+            { UseShellExecute = false, RedirectStandardOutput = redirect, RedirectStandardError = redirect, WorkingDirectory = work };
             psi.EnvironmentVariables["PATH"] = Path.Combine(Repo, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
             psi.EnvironmentVariables["NVSLIM_STUB_STATE"] = Path.Combine(work, "state");
-            psi.EnvironmentVariables["NVSLIM_WEB_ROOT"] = "http://127.0.0.1:9";
+            psi.EnvironmentVariables["NVSLIM_WEB_ROOT"] = webRoot;
+            psi.EnvironmentVariables["HOME"] = Path.Combine(work, "home");
             psi.EnvironmentVariables["SystemRoot"] = Path.Combine(Repo, "stubs");
             return psi;
         }
@@ -128,6 +129,89 @@ namespace NVSlim.Tests
             Assert.AreEqual(1, Run("--build --pci 1234 --folder \"" + Driver + "\" --output folder --out \"" + work + "\"", out output));
             StringAssert.Contains("does not support", output);
             Assert.AreEqual(2, Run("--build --pci zz --folder \"" + Driver + "\"", out output));
+        }
+
+        [Test]
+        public void ListShowsTheNewestDriverAndADownloadResumesThenMeetsTheSignatureCheck()
+        {
+            // The vendors' web services: stubs/web.py answering from a driver folder made here.
+            string web = Path.Combine(work, "web"), file = "566.36-desktop-win10-win11-64bit-international-dch-whql.exe";
+            Directory.CreateDirectory(Path.Combine(web, "files"));
+            File.WriteAllText(Path.Combine(web, "drivers.json"), "{\"products\":[{\"name\":\"NVIDIA GeForce RTX 4090\",\"pfid\":995,\"psid\":129,\"devices\":[\"2684\"]}],\"nvidia\":["
+                + "{\"version\":\"565.90\",\"date\":\"2024-10-22\",\"file\":\"old.exe\",\"dch\":1,\"whql\":1,\"products\":[995]},"
+                + "{\"version\":\"566.36\",\"date\":\"2024-12-05\",\"file\":\"" + file + "\",\"dch\":1,\"whql\":1,\"products\":[995]}]}");
+            var bytes = new byte[2 << 20];
+            bytes[0] = (byte)'M'; bytes[1] = (byte)'Z';
+            File.WriteAllBytes(Path.Combine(web, "files", file), bytes);
+            string downloads = Path.Combine(work, "temp/downloads");
+            Directory.CreateDirectory(downloads);
+            File.WriteAllBytes(Path.Combine(downloads, file + ".part"), bytes.Take(1 << 20).ToArray());
+
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            webRoot = "http://127.0.0.1:" + port;
+            using (var server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Repo, "stubs/web.py") + "\" " + port + " \"" + web + "\"")
+                { UseShellExecute = false, RedirectStandardError = true }))
+            {
+                server.ErrorDataReceived += delegate { };
+                server.BeginErrorReadLine();
+                try
+                {
+                    string output = "";
+                    for (int i = 0; i < 50 && Run("--list --pci 2684", out output) != 0; i++) System.Threading.Thread.Sleep(200);
+                    StringAssert.Contains("Newest: 566.36", output);
+                    Assert.AreEqual(1, Run("--build --pci 2684 --output folder --out \"" + Path.Combine(work, "out") + "\" --temp \"" + Path.Combine(work, "temp") + "\"", out output), output);
+                    StringAssert.Contains("Resuming at", output);
+                    StringAssert.Contains("no valid NVIDIA or AMD signature", output);
+                    CollectionAssert.IsEmpty(Directory.GetFiles(downloads));
+                }
+                finally { server.Kill(); }
+            }
+        }
+
+        [Test]
+        public void ContextMenuPutsServicesOnDemandAndUninstallTurnsThemBack()
+        {
+            Directory.CreateDirectory(Path.Combine(work, "state"));
+            string sc = Path.Combine(work, "state/sc.json"), output;
+            File.WriteAllText(sc, "{\"NVDisplay.ContainerLocalSystem\":{\"start\":\"auto\",\"state\":\"STOPPED\",\"binPath\":\"\",\"sd\":\"D:(A;;CCLCSWLOCRRC;;;IU)S:(AU;FA;WP;;;WD)\"}}");
+            Assert.AreEqual(0, Run("--context-menu", out output), output);
+            var service = (System.Collections.Generic.Dictionary<string, object>)Json.Parse(File.ReadAllText(sc))["NVDisplay.ContainerLocalSystem"];
+            Assert.AreEqual("demand", service["start"]);
+            Assert.AreEqual("D:(A;;CCLCSWLOCRRC;;;IU)(A;;RPWPLCLO;;;IU)S:(AU;FA;WP;;;WD)", service["sd"]);
+            using (var key = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(@"Directory\Background\shell\NVSlim.nvcp\command"))
+                StringAssert.EndsWith("NVSlim.exe\" --launch nvcp", (string)key.GetValue(""));
+
+            Assert.AreEqual(0, Run("--uninstall", out output), output);
+            service = (System.Collections.Generic.Dictionary<string, object>)Json.Parse(File.ReadAllText(sc))["NVDisplay.ContainerLocalSystem"];
+            Assert.AreEqual("auto", service["start"]);
+            Assert.AreEqual("RUNNING", service["state"]);
+            Assert.IsNull(Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(@"Directory\Background\shell\NVSlim.nvcp"));
+        }
+
+        [Test]
+        public void DailyCheckBoxCreatesAndRemovesTheScheduledTask()
+        {
+            // The Source page's box calls Updater.Enable; schtasks.exe is the stand-in on PATH.
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs") + ":" + path);
+            Environment.SetEnvironmentVariable("NVSLIM_STUB_STATE", Path.Combine(work, "state"));
+            try
+            {
+                Updater.Enable(true);
+                Assert.IsTrue(Updater.Enabled);
+                var task = (System.Collections.Generic.Dictionary<string, object>)Json.Parse(File.ReadAllText(Path.Combine(work, "state/schtasks.json")))["NVSlim driver check"];
+                Assert.AreEqual("\"" + Path.Combine(Paths.AppData, "NVSlim.exe") + "\" --check-update", task["run"]);
+                Updater.Enable(false);
+                Assert.IsFalse(Updater.Enabled);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Environment.SetEnvironmentVariable("NVSLIM_STUB_STATE", null);
+            }
         }
     }
 }
