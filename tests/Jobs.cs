@@ -43,6 +43,10 @@ namespace NVSlim.Tests
                 var err = p.StandardError.ReadToEndAsync();
                 output = p.StandardOutput.ReadToEnd() + err.Result;
                 p.WaitForExit();
+                // Mono sometimes aborts its timer thread mid-sort while the process exits after a
+                // registry write (its registry saves on a timer); the job is run once more then.
+                if (p.ExitCode != 0 && output.Contains("Timer+Scheduler.RunSchedulerLoop"))
+                    return Run(args, out output);
                 return p.ExitCode;
             }
         }
@@ -171,6 +175,14 @@ namespace NVSlim.Tests
             }
         }
 
+        // The service as sc.exe keeps it, once its state file holds every text: some sc.exe calls are
+        // not waited for (Installer.Run with wait false) and may end after the program.
+        static System.Collections.Generic.Dictionary<string, object> Service(string sc, params string[] texts)
+        {
+            for (int i = 0; i < 40 && !texts.All(File.ReadAllText(sc).Contains); i++) System.Threading.Thread.Sleep(250);
+            return (System.Collections.Generic.Dictionary<string, object>)Json.Parse(File.ReadAllText(sc))["NVDisplay.ContainerLocalSystem"];
+        }
+
         [Test]
         public void ContextMenuPutsServicesOnDemandAndUninstallTurnsThemBack()
         {
@@ -178,14 +190,14 @@ namespace NVSlim.Tests
             string sc = Path.Combine(work, "state/sc.json"), output;
             File.WriteAllText(sc, "{\"NVDisplay.ContainerLocalSystem\":{\"start\":\"auto\",\"state\":\"STOPPED\",\"binPath\":\"\",\"sd\":\"D:(A;;CCLCSWLOCRRC;;;IU)S:(AU;FA;WP;;;WD)\"}}");
             Assert.AreEqual(0, Run("--context-menu", out output), output);
-            var service = (System.Collections.Generic.Dictionary<string, object>)Json.Parse(File.ReadAllText(sc))["NVDisplay.ContainerLocalSystem"];
+            var service = Service(sc, "demand", "RPWPLCLO");
             Assert.AreEqual("demand", service["start"]);
             Assert.AreEqual("D:(A;;CCLCSWLOCRRC;;;IU)(A;;RPWPLCLO;;;IU)S:(AU;FA;WP;;;WD)", service["sd"]);
             using (var key = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(@"Directory\Background\shell\NVSlim.nvcp\command"))
                 StringAssert.EndsWith("NVSlim.exe\" --launch nvcp", (string)key.GetValue(""));
 
             Assert.AreEqual(0, Run("--uninstall", out output), output);
-            service = (System.Collections.Generic.Dictionary<string, object>)Json.Parse(File.ReadAllText(sc))["NVDisplay.ContainerLocalSystem"];
+            service = Service(sc, "auto", "RUNNING");
             Assert.AreEqual("auto", service["start"]);
             Assert.AreEqual("RUNNING", service["state"]);
             Assert.IsNull(Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(@"Directory\Background\shell\NVSlim.nvcp"));
@@ -201,6 +213,8 @@ namespace NVSlim.Tests
             try
             {
                 Updater.Enable(true);
+                // Creating the task is not waited for (Installer.Run with wait false).
+                for (int i = 0; i < 20 && !Updater.Enabled; i++) System.Threading.Thread.Sleep(250);
                 Assert.IsTrue(Updater.Enabled);
                 var task = (System.Collections.Generic.Dictionary<string, object>)Json.Parse(File.ReadAllText(Path.Combine(work, "state/schtasks.json")))["NVSlim driver check"];
                 Assert.AreEqual("\"" + Path.Combine(Paths.AppData, "NVSlim.exe") + "\" --check-update", task["run"]);
@@ -212,6 +226,20 @@ namespace NVSlim.Tests
                 Environment.SetEnvironmentVariable("PATH", path);
                 Environment.SetEnvironmentVariable("NVSLIM_STUB_STATE", null);
             }
+        }
+
+        [Test]
+        public void MemtestStartsAnUnpackedCopyFromItsOwnFolder()
+        {
+            // Unpacked into Downloads, as the page that MemTest offers tells the user.
+            string dir = Path.Combine(work, "home/Downloads/memtest_vulkan-v0.5.0"), ran = Path.Combine(work, "ran");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "memtest_vulkan.exe"), "#!/bin/sh\npwd > \"" + ran + "\"\n");
+            Process.Start("chmod", "+x \"" + Path.Combine(dir, "memtest_vulkan.exe") + "\"").WaitForExit();
+            string output;
+            Assert.AreEqual(0, Run("--memtest", out output), output);
+            for (int i = 0; i < 20 && !File.Exists(ran); i++) System.Threading.Thread.Sleep(250);
+            Assert.AreEqual(dir, File.ReadAllText(ran).Trim());
         }
     }
 }

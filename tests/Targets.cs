@@ -2,7 +2,8 @@ using NUnit.Framework;
 
 namespace NVSlim.Tests
 {
-    // The --pci path that carries builds for another card when no card is detected.
+    // Graphics cards: the --pci path that carries builds for another card when no card is detected,
+    // and the GPU info window's spec lookup.
     public class Targets
     {
         [Test]
@@ -19,6 +20,14 @@ namespace NVSlim.Tests
         public void WindowsDriverVersionBecomesNvidiaVersion()
         {
             Assert.AreEqual("560.94", Hardware.NvidiaVersion("32.0.15.6094"));
+        }
+
+        [Test]
+        public void SpecIsTheLongestWholeWordModelInTheName()
+        {
+            Assert.AreEqual("RTX 4070 Ti SUPER", GpuInfo.FindSpec("NVIDIA GeForce  RTX 4070 Ti SUPER").Model);
+            Assert.AreEqual("AD102", GpuInfo.FindSpec("NVIDIA GeForce RTX 4090").Chip);
+            Assert.IsNull(GpuInfo.FindSpec("RTX 40700"));
         }
     }
 }
