@@ -62,9 +62,11 @@ namespace NVSlim.Tests
         public void BuildWithTweaksThenSilentInstallRunsSetupAndSteps()
         {
             File.WriteAllText(Path.Combine(work, "preset.json"),
-                "{\"Tweaks\":{\"unattended\":true,\"clean\":true,\"notelemetry\":true,\"containerls\":true,\"pciids\":true},\"ExtraPciIds\":\"2705=2684\"}");
+                "{\"Tweaks\":{\"unattended\":true,\"clean\":true,\"notelemetry\":true,\"containerls\":true,\"pciids\":true},\"Components\":[\"display\",\"hdaudio\",\"telemetry\"],\"ExtraPciIds\":\"2705=2684\"}");
             string pkg = Build("--pci 2705 --preset \"" + Path.Combine(work, "preset.json") + "\"");
             Assert.IsFalse(Directory.Exists(Path.Combine(pkg, "NvTelemetry")));
+            Assert.IsFalse(Directory.Exists(Path.Combine(pkg, "PhysX")));
+            Assert.IsTrue(Directory.Exists(Path.Combine(pkg, "HDAudio")));
             StringAssert.DoesNotContain("NvTelemetry", File.ReadAllText(Path.Combine(pkg, "setup.cfg")));
             StringAssert.Contains(@"PCI\VEN_10DE&DEV_2705", File.ReadAllText(Path.Combine(pkg, "Display.Driver/nv_disp.inf")));
             var info = Json.Read<PackageInfo>(File.ReadAllText(Path.Combine(pkg, PackageInfo.FileName)));
@@ -127,9 +129,12 @@ namespace NVSlim.Tests
         }
 
         [Test]
-        public void BuildForACardTheDriverLacksFailsAndBadPciIdIsAUsageError()
+        public void ExitCodesForHelpUsageErrorsAndACardTheDriverLacks()
         {
             string output;
+            Assert.AreEqual(0, Run("--help", out output), output);
+            StringAssert.Contains("--install-menu", output);
+            Assert.AreEqual(2, Run("--no-such-job", out output), output);
             Assert.AreEqual(1, Run("--build --pci 1234 --folder \"" + Driver + "\" --output folder --out \"" + work + "\"", out output));
             StringAssert.Contains("does not support", output);
             Assert.AreEqual(2, Run("--build --pci zz --folder \"" + Driver + "\"", out output));
