@@ -87,7 +87,7 @@ internal static class Catalog
         // NVIDIA  GeForce RTX 4090" becomes "geforce rtx 4090".
         var k = (name ?? "").Trim().ToLowerInvariant();
         if (k.StartsWith("nvidia ")) k = k.Substring(7);
-        return k.Replace("  ", " ");
+        return k.Replace("  ", " ").Trim();
     }
 
     public static Product Find(string gpuName)

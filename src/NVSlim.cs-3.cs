@@ -88,6 +88,7 @@ namespace NVSlim
                 // With no form, this loop exists only to deliver the balloon and timer events, and
                 // each handler ends it with ExitThread. The method returns 1 only after a click.
                 Application.Run();
+                fallback.Dispose();
                 return clicked ? 1 : 0;
             }
         }

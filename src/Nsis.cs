@@ -337,6 +337,9 @@ namespace NVSlim
                 }
                 else
                 {
+                    // The decoder keeps a lead byte until its trail byte, for double-byte code pages.
+                    var ansi = Encoding.Default.GetDecoder();
+                    var one = new char[2];
                     for (var i = start + index; i < end; )
                     {
                         var c = h[i++];
@@ -355,7 +358,7 @@ namespace NVSlim
                                 c = h[i++];
                             // Other bytes are decoded with Encoding.Default, which on .NET
                             // Framework is the system ANSI code page.
-                            sb.Append(Encoding.Default.GetString(new[] { (byte)c }));
+                            sb.Append(one, 0, ansi.GetChars(new[] { (byte)c }, 0, 1, one, 0));
                         }
                     }
                 }

@@ -20,10 +20,10 @@ namespace NVSlim
 
         public static void NvidiaServiceState()
         {
-            // The key is opened only to test that it exists and is disposed at once.
-            using (var probe = Registry.LocalMachine.OpenSubKey(Key)) { if (probe == null) return; }
             try
             {
+                // The key is opened only to test that it exists and is disposed at once.
+                using (var probe = Registry.LocalMachine.OpenSubKey(Key)) { if (probe == null) return; }
                 // SeTakeOwnershipPrivilege allows taking ownership whatever the key's DACL says,
                 // and SeRestorePrivilege allows setting another SID, here Administrators, as
                 // owner.

@@ -235,7 +235,10 @@ NVSlim --uninstall           remove entries, services back to automatic
                         System.Windows.Forms.MessageBox.Show("Service " + name + " could not be started: " + e.Message
                             + "\r\n\r\nRun \"NVSlim --repair\" as administrator once.", "NVSlim",
                             System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
-                        // Exit code 1 after the warning; the program is not opened.
+                        // Exit code 1 after the warning; the program is not opened, and services
+                        // started for it are stopped again.
+                        foreach (var s in started)
+                            try { using (var sc = new ServiceController(s)) sc.Stop(); } catch (Exception) { }
                         return 1;
                     }
                 }
@@ -270,8 +273,9 @@ NVSlim --uninstall           remove entries, services back to automatic
                         Thread.Sleep(1000);
                     }
                     // Then polls every 2 seconds until no process with the target's name remains,
-                    // which also covers a copy opened by a second click.
-                    while (Running(t))
+                    // which also covers a copy opened by a second click, and no other target that
+                    // needs a service started here is still open.
+                    while (Running(t) || Targets.Any(o => o != t && o.Services.Any(started.Contains) && Running(o)))
                         Thread.Sleep(2000);
                 }
                 finally { if (tray_icon != null) tray_icon.Dispose(); }

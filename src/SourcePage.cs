@@ -86,9 +86,12 @@ namespace NVSlim
             pick.Margin = new Padding(0);
             // Lists every detected GPU with its PCI id and driver state, ticks the current one and
             // switches to a GPU when it is clicked, which also reloads the driver list.
+            // Each click replaces the menu shown by the one before, which is disposed then.
+            ContextMenuStrip menu = null;
             pick.LinkClicked += delegate
             {
-                var menu = new ContextMenuStrip();
+                if (menu != null) menu.Dispose();
+                menu = new ContextMenuStrip();
                 foreach (var g in gpus)
                 {
                     var gg = g;

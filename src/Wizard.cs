@@ -152,7 +152,7 @@ namespace NVSlim
             };
             // The fill box is added before the bottom-docked button so the button keeps its strip.
             f.Controls.Add(t); f.Controls.Add(save);
-            f.ShowDialog(this);
+            using (f) f.ShowDialog(this);
         }
 
         /// <summary>
