@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using SharpCompress.Compressors.LZMA;
 
 namespace NVSlim
 {
@@ -62,7 +63,7 @@ namespace NVSlim
         {
             using (var fs = File.OpenRead(exe))
             {
-                Lzma lzma;
+                LzmaStream lzma;
                 return Open(fs, exe, out lzma).Select(i => i.Path).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             }
         }
@@ -77,7 +78,7 @@ namespace NVSlim
             var skip = new HashSet<string>(skipFolders ?? new string[0], StringComparer.OrdinalIgnoreCase);
             using (var fs = File.OpenRead(exe))
             {
-                Lzma lzma;
+                LzmaStream lzma;
                 // Sorting by offset is required because the LZMA stream only moves forward; Skip
                 // throws if a wanted offset lies behind the current position.
                 var items = Open(fs, exe, out lzma).Where(i => !skip.Contains(i.Path.Split('\\')[0])).OrderBy(i => i.Offset).ToList();
@@ -99,7 +100,7 @@ namespace NVSlim
                     }
 
                     // Each file is stored as its length followed by its data
-                    Skip(lzma, at - lzma.Position64, buf, cancel);
+                    Skip(lzma, at - lzma.Position, buf, cancel);
                     // A length with its top bit set is rejected; only plain lengths are copied.
                     var size = U32(lzma);
                     if ((size & 0x80000000L) != 0)
@@ -150,7 +151,7 @@ namespace NVSlim
         /// Returns lzma already positioned just past the NSIS header, so callers continue reading
         /// file data from there.
         /// </summary>
-        private static List<Item> Open(FileStream fs, string exe, out Lzma lzma)
+        private static List<Item> Open(FileStream fs, string exe, out LzmaStream lzma)
         {
             var start = Find(exe);
             if (start < 0)
@@ -174,7 +175,7 @@ namespace NVSlim
             // The property bytes are passed separately, so decoding starts right after them at
             // start + 33.
             fs.Seek(start + 28 + 5, SeekOrigin.Begin);
-            lzma = new Lzma(fs, b.Take(5).ToArray());
+            lzma = new LzmaStream(b.Take(5).ToArray(), fs);
             // The unpacked stream begins with the header's own length, which must match the size
             // declared in the first header.
             var headerSize = (int)U32(lzma);
