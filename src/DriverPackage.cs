@@ -9,16 +9,10 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Management;
-using System.ServiceProcess;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using System.Xml.Serialization;
 
 namespace NVSlim
 {

@@ -6,12 +6,7 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Management;
 using System.Runtime.InteropServices;
-using System.ServiceProcess;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using System.Xml.Serialization;
 
 namespace NVSlim
 {

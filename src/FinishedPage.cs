@@ -7,12 +7,8 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Management;
-using System.ServiceProcess;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using System.Xml.Serialization;
 
 namespace NVSlim
 {

@@ -1,7 +1,6 @@
 /*
  * Holds one card's identity, driver, bus, clock and API-support fields as plain data.
  */
-using System.Management;
 
 namespace NVSlim
 {

@@ -8,8 +8,6 @@
  * and then either saves the package or installs it.
  */
 using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;

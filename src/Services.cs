@@ -211,7 +211,7 @@ NVSlim --uninstall           remove entries, services back to automatic
                     Open(t);
                     return 0;
                 }
-                var started = new System.Collections.Generic.List<string>();
+                var started = new List<string>();
                 foreach (var name in t.Services)
                 {
                     try
@@ -245,7 +245,7 @@ NVSlim --uninstall           remove entries, services back to automatic
                 // A 1.5-second pause follows any service start before the program opens; when
                 // every service was already running there is no pause.
                 if (started.Count > 0)
-                    System.Threading.Thread.Sleep(1500);
+                    Thread.Sleep(1500);
 
                 Open(t);
 

@@ -8,19 +8,10 @@
  * calls Commit first, while loading a preset restarts the program instead of refreshing the
  * controls.
  */
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO.Compression;
 using System.Linq;
-using System.Management;
-using System.Runtime.ExceptionServices;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
-using System.ServiceProcess;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace NVSlim
