@@ -10,23 +10,23 @@ namespace NVSlim
 {
     internal sealed class Args
     {
-        readonly List<string> a;
-        public Args(string[] argv) { a = argv.ToList(); }
+        readonly List<string> tokens;
+        public Args(string[] argv) { tokens = argv.ToList(); }
 
         public bool Has(string name)
         {
-            return a.Any(x => string.Equals(x, name, StringComparison.OrdinalIgnoreCase));
+            return tokens.Any(x => string.Equals(x, name, StringComparison.OrdinalIgnoreCase));
         }
 
         // A missing or option-shaped value is an error, not a silent default.
         public string Value(string name)
         {
-            int i = a.FindIndex(x => string.Equals(x, name, StringComparison.OrdinalIgnoreCase));
+            int i = tokens.FindIndex(x => string.Equals(x, name, StringComparison.OrdinalIgnoreCase));
             // Throws when the option is absent, last, or followed by a token starting with --,
             // e.g. --out --fast.
-            if (i < 0 || i + 1 >= a.Count || a[i + 1].StartsWith("--"))
+            if (i < 0 || i + 1 >= tokens.Count || tokens[i + 1].StartsWith("--"))
                 throw new ArgumentException(name + " needs a value.");
-            return a[i + 1];
+            return tokens[i + 1];
         }
     }
 }

@@ -112,11 +112,11 @@ internal static class Catalog
         // An unparsed response, or one without an IDS array, yields an empty list rather than an
         // error.
         if (json == null || !json.TryGetValue("IDS", out ids) || !(ids is object[])) return list;
-        foreach (var obj in (object[])ids)
+        foreach (var item in (object[])ids)
         {
-            var di = obj as Dictionary<string, object>;
-            if (di == null || !di.ContainsKey("downloadInfo")) continue;
-            var attr = di["downloadInfo"] as Dictionary<string, object>;
+            var entry = item as Dictionary<string, object>;
+            if (entry == null || !entry.ContainsKey("downloadInfo")) continue;
+            var attr = entry["downloadInfo"] as Dictionary<string, object>;
             // Entries whose downloadInfo does not report Success "1" are skipped.
             if (Json.Str(attr, "Success") != "1") continue;
             var d = FromAttributes(attr);
@@ -141,10 +141,10 @@ internal static class Catalog
             + "\",\"prvMd\":\"0\",\"gcV\":\"3.28.0.417\",\"gIsB\":\"0\",\"dch\":\""
             + (dch ? 1 : 0) + "\",\"upCRD\":\"0\",\"isCRD\":\"0\"}";
         var json = Json.Parse(Http.Get(DevidUrl + Uri.EscapeDataString(lookup)));
-        object obj;
+        object value;
         // Returns null when the response cannot be parsed or has no DriverAttributes object.
-        if (json == null || !json.TryGetValue("DriverAttributes", out obj)) return null;
-        var attrs = obj as Dictionary<string, object>;
+        if (json == null || !json.TryGetValue("DriverAttributes", out value)) return null;
+        var attrs = value as Dictionary<string, object>;
         if (attrs == null) return null;
         var d = FromAttributes(attrs);
         var url = Json.Str(attrs, "DownloadURLAdmin");

@@ -82,20 +82,20 @@ namespace NVSlim
 
             // The toggle row is not an expert row, so it stays visible while the toggle is off.
             // ShowExpert hides it through expert.Parent when the vendor is amd.
-            FlowLayoutPanel ex = NewRow(0, false);
-            ex.Controls.Add(expert);
+            FlowLayoutPanel toggleRow = NewRow(0, false);
+            toggleRow.Controls.Add(expert);
             foreach (Tweak t in TweakList.All.Where(t => t.Expert))
                 AddRow(t, 16);
 
-            FlowLayoutPanel tr = NewRow(16, true);
-            tr.Controls.Add(Caption("Compression threads for \"Save as Setup\":"));
+            FlowLayoutPanel threadsRow = NewRow(16, true);
+            threadsRow.Controls.Add(Caption("Compression threads for \"Save as Setup\":"));
             // Clamped into the control's range: a stored 0 becomes 1 and a stored 12 becomes 8.
             threads.Value = Math.Max(1, Math.Min(8, o.CompressionThreads));
-            tr.Controls.Add(threads);
+            threadsRow.Controls.Add(threads);
 
-            FlowLayoutPanel go = NewRow(0, false);
-            go.Padding = new Padding(0, 6, 0, 0);
-            go.Controls.Add(new Label
+            FlowLayoutPanel noteRow = NewRow(0, false);
+            noteRow.Padding = new Padding(0, 6, 0, 0);
+            noteRow.Controls.Add(new Label
             {
                 Text = "If you have suggestions for additional options, do reach out to us please.",
                 ForeColor = Theme.Grey, AutoSize = true

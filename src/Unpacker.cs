@@ -158,17 +158,17 @@ namespace NVSlim
             fileStream.Seek(offset + 20, SeekOrigin.Begin);
             // The size of the optional header sits at +20. The section headers follow the optional
             // header, each 40 bytes long.
-            int optional = reader.ReadUInt16();
+            int optionalSize = reader.ReadUInt16();
             long end = 0;
             for (int i = 0; i < sections; i++)
             {
                 // Within a section header, +16 holds the raw data size and +20 the raw data file
                 // offset, read in that order. For example, a section at 0x400 with size 0x200 ends
                 // at 0x600, and the largest end over all sections wins.
-                fileStream.Seek(offset + 24 + optional + 40 * i + 16, SeekOrigin.Begin);
-                long size = reader.ReadUInt32();
-                long address = reader.ReadUInt32();
-                end = Math.Max(end, address + size);
+                fileStream.Seek(offset + 24 + optionalSize + 40 * i + 16, SeekOrigin.Begin);
+                long rawSize = reader.ReadUInt32();
+                long rawOffset = reader.ReadUInt32();
+                end = Math.Max(end, rawOffset + rawSize);
             }
             return end;
         }

@@ -51,21 +51,21 @@ namespace NVSlim
             Gpu gpu = Hardware.Gpus(false).FirstOrDefault();
             if (gpu == null || gpu.DriverVersion.Length == 0) return 0;
             BuildOptions last = BuildOptions.LoadLastOrDefault();
-            DriverInfo installed;
+            DriverInfo latest;
             try
             {
                 // Only Studio, Dch and Product carry over from the last options. Any failure to
                 // pick a driver ends the check quietly with 0.
-                installed = Builder.PickDriver(new BuildOptions
+                latest = Builder.PickDriver(new BuildOptions
                     { Studio = last.Studio, Dch = last.Dch, Product = last.Product }, gpu);
             }
             catch (Exception) { return 0; }
-            if (installed == null || Compare(installed.Version, gpu.DriverVersion) <= 0) return 0;
+            if (latest == null || Compare(latest.Version, gpu.DriverVersion) <= 0) return 0;
             string seen = File.Exists(Seen) ? File.ReadAllText(Seen).Trim() : "";
-            if (seen == installed.Version) return 0;
+            if (seen == latest.Version) return 0;
             // The version is recorded before the balloon shows, so an ignored notification isn't
             // repeated on the next daily run.
-            File.WriteAllText(Seen, installed.Version);
+            File.WriteAllText(Seen, latest.Version);
             using (NotifyIcon icon = new NotifyIcon { Icon = System.Drawing.Icon.ExtractAssociatedIcon(Paths.Exe),
                                                       Visible = true, Text = "NVSlim" })
             {
@@ -77,7 +77,7 @@ namespace NVSlim
                     Application.ExitThread();
                 };
                 icon.BalloonTipClosed += delegate { Application.ExitThread(); };
-                icon.ShowBalloonTip(15000, "NVIDIA GeForce Drivers " + installed.Version + " are available now",
+                icon.ShowBalloonTip(15000, "NVIDIA GeForce Drivers " + latest.Version + " are available now",
                                     "Install with NVSlim (installed: " + gpu.DriverVersion + ")",
                                     ToolTipIcon.Info);
                 // This Windows Forms timer ticks on this thread's message loop. It ends the loop
