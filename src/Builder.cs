@@ -37,22 +37,22 @@ namespace NVSlim
                 // This gives null when the pinned version is not listed.
                 return o.Version.Length > 0 ? amdList.FirstOrDefault(d => d.Version == o.Version) : amdList.FirstOrDefault();
             }
-            Product pr = null;
+            Product product = null;
             // A product picked by the user counts only when no card was detected or the card was
             // set manually.
             if (o.Product.Length > 0 && (gpu == null || gpu.Manual))
             {
-                pr = Catalog.Products().FirstOrDefault(x => x.Name == o.Product);
+                product = Catalog.Products().FirstOrDefault(x => x.Name == o.Product);
             }
             // If the product name matched nothing, the detected card's name is looked up instead.
-            if (pr == null && gpu != null && !gpu.Manual)
+            if (product == null && gpu != null && !gpu.Manual)
             {
-                pr = Catalog.Find(gpu.Name);
+                product = Catalog.Find(gpu.Name);
             }
 
-            if (pr != null)
+            if (product != null)
             {
-                List<DriverInfo> list = Catalog.Drivers(pr, o.Studio, o.Dch, o.Beta, 60);
+                List<DriverInfo> list = Catalog.Drivers(product, o.Studio, o.Dch, o.Beta, 60);
                 // With a pinned version, a miss returns null here and never reaches the device-id
                 // fallback below.
                 if (o.Version.Length > 0) return list.FirstOrDefault(d => d.Version == o.Version);
@@ -164,7 +164,7 @@ namespace NVSlim
             parsed.Remove(remove);
 
             // the legacy Control Panel app is a component of its own inside Display.Driver
-            bool legacyCpl = o.Components == null || o.Components.Contains("legacycpl");
+            bool legacyCpl = o.Components == null || o.Components.Contains(Components.LegacyCpl);
             if (!legacyCpl && Directory.Exists(parsed.Path("Display.Driver\\NVCPL")))
             {
                 Log.Write("Removing the legacy Control Panel app from Display.Driver");
@@ -218,7 +218,7 @@ namespace NVSlim
             info.Built = DateTime.Now;
             // A row counts as kept when any of its packages survived. Legacycpl has its own rule,
             // because its files sit inside Display.Driver.
-            info.Components = rows.Where(r => r.Packages.Any(keep.Contains) || (r.Id == "legacycpl" && legacyCpl)).Select(r => r.Id).ToList();
+            info.Components = rows.Where(r => r.Packages.Any(keep.Contains) || (r.Id == Components.LegacyCpl && legacyCpl)).Select(r => r.Id).ToList();
             // Distinct drops duplicate setup arguments from several tweaks and keeps the first
             // occurrence in order.
             info.SetupArgs = ctx.SetupArgs.Distinct().ToList();
@@ -239,7 +239,7 @@ namespace NVSlim
             // Finish overwrites any earlier copy of the exe. Install.cmd passes "%~dp0." because
             // %~dp0 ends in a backslash, and a backslash before the closing quote would escape
             // that quote when the arguments are parsed.
-            File.WriteAllText(Path.Combine(root, "nvslim-package.json"), Json.Write(info));
+            File.WriteAllText(Path.Combine(root, PackageInfo.FileName), Json.Write(info));
             File.Copy(Paths.Exe, Path.Combine(root, "NVSlim.exe"), true);
             File.WriteAllText(Path.Combine(root, "Install.cmd"),
                 "@echo off\r\nrem Installs this driver package built by NVSlim (asks for administrator rights).\r\n\"%~dp0NVSlim.exe\" --install-package \"%~dp0.\"\r\n");
@@ -296,13 +296,13 @@ namespace NVSlim
                 // This checks each driver the commands will add. For example, /add-driver
                 // "{pkg}\a\b.inf" gives "a\b.inf", and its missing files fail the build, naming at
                 // most five of them.
-                int add = c.IndexOf("/add-driver \"{pkg}\\", StringComparison.Ordinal);
-                if (add >= 0)
+                int addDriverAt = c.IndexOf("/add-driver \"{pkg}\\", StringComparison.Ordinal);
+                if (addDriverAt >= 0)
                 {
-                    string outer = c.Substring(add + "/add-driver \"{pkg}\\".Length);
-                    outer = outer.Substring(0, outer.IndexOf('"'));
-                    List<string> gone = Support.MissingFiles(Path.Combine(root, outer));
-                    if (gone.Count > 0) throw new Exception("The stripped package is inconsistent: " + outer + " needs " + string.Join(", ", gone.Take(5)));
+                    string infPath = c.Substring(addDriverAt + "/add-driver \"{pkg}\\".Length);
+                    infPath = infPath.Substring(0, infPath.IndexOf('"'));
+                    List<string> gone = Support.MissingFiles(Path.Combine(root, infPath));
+                    if (gone.Count > 0) throw new Exception("The stripped package is inconsistent: " + infPath + " needs " + string.Join(", ", gone.Take(5)));
                 }
             }
 
@@ -344,14 +344,14 @@ namespace NVSlim
 
             // These are the only top folders that can be skipped, each mapped to the component id
             // that keeps it. The folder names match in any case.
-            Dictionary<string, string> leaves = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+            Dictionary<string, string> skippable = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
                 { "HDAudio", "hdaudio" }, { "PhysX", "physx" }, { "PPC", "usbc" },
                 { "NVPCF", "nvpcf" }, { "FrameViewSDK", "frameview" }
             };
             List<string> tops = Unpacker.TopFolders(files);
             // For example, a selection without "physx" leaves the PhysX folder out.
-            return tops.Where(f => leaves.ContainsKey(f) && !o.Components.Contains(leaves[f])).ToList();
+            return tops.Where(f => skippable.ContainsKey(f) && !o.Components.Contains(skippable[f])).ToList();
         }
 
         // the package names of the chosen components, plus those they cannot do without
@@ -412,7 +412,7 @@ namespace NVSlim
         {
             // This reads the nvslim-package.json that Finish wrote. The output name has minute
             // resolution.
-            PackageInfo info = Json.Read<PackageInfo>(File.ReadAllText(Path.Combine(root, "nvslim-package.json")));
+            PackageInfo info = Json.Read<PackageInfo>(File.ReadAllText(Path.Combine(root, PackageInfo.FileName)));
             Directory.CreateDirectory(o.Out);
             string name = "NVSlim-" + info.Version + "-" + DateTime.Now.ToString("yyyyMMdd-HHmm");
 
