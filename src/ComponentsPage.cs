@@ -116,28 +116,27 @@ sealed class ComponentsPage : Page {
   }
 
   void Fill(Panel list, List<Component> rows, Dictionary<string, CheckBox> boxes, string separator) {
-    int y = 2; bool fin = false;
+    int y = 2; bool separatorPlaced = false;
     // Drivers first, then the app packages
     foreach (Component c in rows.Where(c => !AppGroup.Contains(c.Id)).Concat(rows.Where(c => AppGroup.Contains(c.Id)))) {
-      // fin records that the separator was placed. It therefore appears once, just above the first
+      // The separator appears once, just above the first app-group package, and not at all if the
       // app-group package, and not at all if the list has none.
-      if (!fin && AppGroup.Contains(c.Id)) {
-        fin = true;
+      if (!separatorPlaced && AppGroup.Contains(c.Id)) {
+        separatorPlaced = true;
         Label l = new Label { Text = "—— " + separator + " ——", ForeColor = Theme.Grey, TextAlign = ContentAlignment.MiddleCenter, AutoSize = false };
         l.SetBounds(0, y, 180, 20);
         list.Controls.Add(l);
         y += 20;
       }
-      Component cc = c;
       // Required packages start ticked and disabled so the user cannot untick them; Set also keeps
       // them ticked.
       CheckBox cb = new CheckBox { Text = c.Title + (c.Required ? " (required)" : ""), AutoSize = false, UseMnemonic = false, Enabled = !c.Required, Checked = c.Required };
       cb.SetBounds(6, y, 176, 20);
       // Only user clicks reach Resolve, because changes made in code are screened out by updating.
       // The id and new state are passed so Resolve can explain a box that it ticks again.
-      cb.CheckedChanged += (s, e) => { if (!updating) Resolve(cc.Id, cb.Checked); };
-      cb.Enter += (s, e) => Describe(cc);
-      cb.MouseEnter += (s, e) => Describe(cc);
+      cb.CheckedChanged += (s, e) => { if (!updating) Resolve(c.Id, cb.Checked); };
+      cb.Enter += (s, e) => Describe(c);
+      cb.MouseEnter += (s, e) => Describe(c);
       list.Controls.Add(cb);
       boxes[c.Id] = cb;
       y += 20;
@@ -187,7 +186,7 @@ sealed class ComponentsPage : Page {
 
   void Resolve(string changed, bool on) {
     HashSet<string> sel = Checked();
-    List<string> notes = new List<string>();
+    List<string> messages = new List<string>();
     bool grew = true;
     // Repeats until a pass adds nothing, so chains are followed. Ticking shadowplay adds vad,
     // containers and messagebus, and messagebus's own need for containers is then already met.
@@ -195,14 +194,14 @@ sealed class ComponentsPage : Page {
       grew = false;
       foreach (string id in sel.ToList()) {
         string[] deps; if (!Hard.TryGetValue(id, out deps)) continue;
-        foreach (string d in deps) if (sel.Add(d)) { grew = true; notes.Add(NameOf(d) + " added: required by " + NameOf(id) + "."); }
+        foreach (string d in deps) if (sel.Add(d)) { grew = true; messages.Add(NameOf(d) + " added: required by " + NameOf(id) + "."); }
       }
     }
     if (changed != null && !on) {
       // When the user unticks a package that a selected package hard-requires, the loop above has
       // already put it back. This step only adds a note naming one such package.
       string stay = sel.FirstOrDefault(id => Hard.ContainsKey(id) && Hard[id].Contains(changed));
-      if (stay != null) notes.Add(NameOf(changed) + " stays: " + NameOf(stay) + " requires it.");
+      if (stay != null) messages.Add(NameOf(changed) + " stays: " + NameOf(stay) + " requires it.");
     }
     foreach (KeyValuePair<string, string[]> kv in SoftUi) {
       if (!sel.Contains(kv.Key)) continue;
@@ -210,7 +209,7 @@ sealed class ComponentsPage : Page {
         // The effect text is matched by the first package name of the missing component against
         // Components.Soft; with no match the note says it is fine.
         SoftDependency s = Components.Soft.FirstOrDefault(x => x.To == rows.First(r => r.Id == d).Packages.FirstOrDefault());
-        notes.Add("Without " + NameOf(d) + ": " + (s != null ? s.Effect : "fine") + ".");
+        messages.Add("Without " + NameOf(d) + ": " + (s != null ? s.Effect : "fine") + ".");
       }
     }
     updating = true;
@@ -220,7 +219,7 @@ sealed class ComponentsPage : Page {
     updating = false;
     // Distinct drops repeated notes, which arise when one dependency is reached from several
     // packages.
-    this.notes.Text = string.Join("\r\n", notes.Distinct());
+    notes.Text = string.Join("\r\n", messages.Distinct());
     // Ids missing from SizeMb count as zero. For example, nvapp and its three hard dependencies
     // alone give 473+23+3+39 = 538 MB.
     int mb = sel.Sum(id => { int size; return SizeMb.TryGetValue(id, out size) ? size : 0; });
