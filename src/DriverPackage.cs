@@ -58,8 +58,8 @@ namespace NVSlim
       string text = File.ReadAllText(cfg);
       // Only the version attribute of the setup element counts; without it Version stays an empty
       // string.
-      Match m0 = Regex.Match(text, "<setup[^>]*\\bversion=\"([0-9.]+)\"");
-      p.Version = m0.Success ? m0.Groups[1].Value : "";
+      Match versionMatch = Regex.Match(text, "<setup[^>]*\\bversion=\"([0-9.]+)\"");
+      p.Version = versionMatch.Success ? versionMatch.Groups[1].Value : "";
       p.Dch = text.Contains("isDCHPackage");
 
       // Files whose text has no nvi element are skipped, since ParseNvi returns null for them.
@@ -108,8 +108,7 @@ namespace NVSlim
       {
         for (int pass = 0; pass < 5 && x.Contains("${{"); pass++)
         {
-          string value0 = x;
-          x = Regex.Replace(value0, @"\$\{\{([^}]+)\}\}", m => strings.ContainsKey(m.Groups[1].Value) ? strings[m.Groups[1].Value] : m.Value);
+          x = Regex.Replace(x, @"\$\{\{([^}]+)\}\}", m => strings.ContainsKey(m.Groups[1].Value) ? strings[m.Groups[1].Value] : m.Value);
         }
         return x;
       };
@@ -228,11 +227,10 @@ namespace NVSlim
         string f = m.Groups[1].Value;
         for (int pass = 0; pass < 5 && f.Contains("${{"); pass++)
         {
-          string value0 = f;
           // LocaleName becomes the wildcard *, so one entry can match a file for every locale;
           // other names come from the string table, and unknown ones stay so the entry is skipped
           // below.
-          f = Regex.Replace(value0, @"\$\{\{(\w+)\}\}", mm => mm.Groups[1].Value.Equals("LocaleName", StringComparison.OrdinalIgnoreCase) ? "*" : (strings.TryGetValue(mm.Groups[1].Value, out string rule) ? rule : mm.Value));
+          f = Regex.Replace(f, @"\$\{\{(\w+)\}\}", mm => mm.Groups[1].Value.Equals("LocaleName", StringComparison.OrdinalIgnoreCase) ? "*" : (strings.TryGetValue(mm.Groups[1].Value, out string value) ? value : mm.Value));
         }
         // Entries that still hold a placeholder after five passes are left out of both lists.
         if (!f.Contains("${{"))
