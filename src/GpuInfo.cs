@@ -220,11 +220,11 @@ namespace NVSlim {
                 if (CM_Locate_DevNodeW(out uint dev, pnp, 0) != 0) return "";
                 // properties 7 to 10 of the PCI key set are read; 8 and 10 are required, while 7
                 // and 9 may be missing and then show as "?" through Gen
-                uint? max = PciProp(dev, 7), speed = PciProp(dev, 8), mw = PciProp(dev, 9), w = PciProp(dev, 10);
-                if (!speed.HasValue || !w.HasValue) return "";
+                uint? maxGen = PciProp(dev, 7), maxWidth = PciProp(dev, 8), curGen = PciProp(dev, 9), curWidth = PciProp(dev, 10);
+                if (!maxWidth.HasValue || !curWidth.HasValue) return "";
                 // the string uses the same layout as the nvidia-smi branch of FromNvidiaSmi, for
                 // example values 16, 4, 16 and 4 give "PCIe x16 4.0 @ x16 4.0"
-                return "PCIe x" + speed + " " + Gen(max) + " @ x" + w + " " + Gen(mw);
+                return "PCIe x" + maxWidth + " " + Gen(maxGen) + " @ x" + curWidth + " " + Gen(curGen);
             } catch (Exception) { return ""; }
         }
 
