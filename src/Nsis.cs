@@ -187,15 +187,15 @@ namespace NVSlim
             // The header value at offset 20 gives where the 28-byte entries start, 24 how many
             // there are, and 28 and 36 the bounds of the string table.
             var strs = new Strings(header, BitConverter.ToInt32(header, 28), BitConverter.ToInt32(header, 36));
-            var sections = BitConverter.ToInt32(header, 20);
-            var count = BitConverter.ToInt32(header, 24);
+            var entriesOffset = BitConverter.ToInt32(header, 20);
+            var entryCount = BitConverter.ToInt32(header, 24);
             var items = new List<Item>();
             // Stays null until a usable SetOutPath is seen, and File entries met while it is null
             // are dropped.
             string folder = null;
-            for (var s = 0; s < count; s++)
+            for (var s = 0; s < entryCount; s++)
             {
-                var p = sections + 28 * s;
+                var p = entriesOffset + 28 * s;
                 var which = BitConverter.ToInt32(header, p);
                 // A folder that Relative rejects sets folder back to null, so the File entries
                 // after it are dropped until the next accepted SetOutPath.
@@ -359,7 +359,7 @@ namespace NVSlim
                                 c = h[i++];
                             // Other bytes are decoded with Encoding.Default, which on .NET
                             // Framework is the system ANSI code page.
-                            sb.Append(one, 0, ansi.GetChars(new[] { (byte)c }, 0, 1, one, 0));
+                            sb.Append(one, 0, ansi.GetChars(new[] { c }, 0, 1, one, 0));
                         }
                     }
                 }
