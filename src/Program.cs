@@ -195,27 +195,27 @@ Exit codes: 0 done, 1 error, 2 wrong arguments, 1223 cancelled.";
                     Console.WriteLine(d.Version + "  Adrenalin" + (d.Whql ? " WHQL" : "") + (d.Beta ? " Optional" : "") + "  " + d.Url);
                 return 0;
             }
-            // A manual --pci GPU has no product name of its own, so without --product, product2
-            // stays null.
-            Product product2 = a.Has("--product") ? ProductArg(a)
+            // A manual --pci GPU has no product name of its own, so without --product,
+            // nvidiaProduct stays null.
+            Product nvidiaProduct = a.Has("--product") ? ProductArg(a)
                 : gpu != null && !gpu.Manual ? Catalog.Find(gpu.Name) : null;
             // This throws only when neither a GPU nor a product is known, so below it gpu is
-            // non-null wherever product2 is null.
-            if (gpu == null && product2 == null)
+            // non-null wherever nvidiaProduct is null.
+            if (gpu == null && nvidiaProduct == null)
                 throw new Exception("No NVIDIA or AMD GPU found. Use --pci <XXXX> or --product <name>.");
 
             Console.WriteLine((gpu != null ? "GPU: " + gpu : "")
-                + (product2 != null ? "  product: " + product2.Name + " (pfid " + product2.Pfid + ")" : ""));
+                + (nvidiaProduct != null ? "  product: " + nvidiaProduct.Name + " (pfid " + nvidiaProduct.Pfid + ")" : ""));
             // Without a product, only the device-ID lookup is possible, and it gives just the
             // newest driver.
-            if (product2 == null)
+            if (nvidiaProduct == null)
             {
                 var nv = Catalog.LatestForDevice(gpu.DeviceId, true);
                 Console.WriteLine(nv != null ? "Newest: " + nv + "  " + nv.Url : "No driver found for this device.");
                 Console.WriteLine(@"For Studio drivers and older versions add --product ""<name as on nvidia.com>"".");
                 return 0;
             }
-            foreach (var d in Catalog.Drivers(product2, a.Has("--studio"), true, false, 40))
+            foreach (var d in Catalog.Drivers(nvidiaProduct, a.Has("--studio"), true, false, 40))
                 Console.WriteLine(d + "  " + d.Size);
             return 0;
         }

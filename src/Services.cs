@@ -35,9 +35,9 @@ namespace NVSlim
         /// </summary>
         static readonly Target[] Targets = {
             new Target { Id = "nvcp", Title = "NVIDIA Control Panel", Process = "nvcplui",
-                Services = new[] { "NVDisplay.ContainerLocalSystem" } },
+                Services = new[] { DisplayLS } },
             new Target { Id = "nvapp", Title = "NVIDIA App", Process = "NVIDIA app",
-                Services = new[] { "NVDisplay.ContainerLocalSystem", "NvContainerLocalSystem" } }
+                Services = new[] { DisplayLS, AppLS } }
         };
 
         /// <summary>
@@ -95,11 +95,11 @@ NVSlim --uninstall           remove entries, services back to automatic
         {
             Directory.CreateDirectory(InstallDir);
             // The entries point to a copy of the program in Program Files
-            var built = Path.Combine(InstallDir, "NVSlim.exe");
+            var installedExe = Path.Combine(InstallDir, "NVSlim.exe");
             // Full paths are compared ignoring case, so a program already running from the copy is
             // not copied onto itself.
-            if (!string.Equals(Path.GetFullPath(Paths.Exe), built, StringComparison.OrdinalIgnoreCase))
-                File.Copy(Paths.Exe, built, true);
+            if (!string.Equals(Path.GetFullPath(Paths.Exe), installedExe, StringComparison.OrdinalIgnoreCase))
+                File.Copy(Paths.Exe, installedExe, true);
 
             foreach (var name in new[] { DisplayLS, AppLS })
             {
@@ -114,7 +114,7 @@ NVSlim --uninstall           remove entries, services back to automatic
             {
                 // The shortcut name "<Title> (NVSlim).lnk" is the same one that Uninstall deletes.
                 if (shortcuts)
-                    Shortcut(Path.Combine(StartMenu, t.Title + " (NVSlim).lnk"), built,
+                    Shortcut(Path.Combine(StartMenu, t.Title + " (NVSlim).lnk"), installedExe,
                         "--launch " + t.Id, t.Title + ", NVIDIA services only while it is open");
                 if (contextMenu)
                 {
@@ -126,11 +126,11 @@ NVSlim --uninstall           remove entries, services back to automatic
                         // The default value is the menu text, Icon takes the icon from the copied
                         // executable, and Position "Bottom" puts the entry at the end of the menu.
                         key.SetValue("", t.Title + " (NVSlim)");
-                        key.SetValue("Icon", built);
+                        key.SetValue("Icon", installedExe);
                         key.SetValue("Position", "Bottom");
                         // The executable path is quoted because Program Files contains a space.
                         using (var cmd = key.CreateSubKey("command"))
-                            cmd.SetValue("", "\"" + built + "\" --launch " + t.Id);
+                            cmd.SetValue("", "\"" + installedExe + "\" --launch " + t.Id);
                     }
                 }
             }
@@ -177,15 +177,15 @@ NVSlim --uninstall           remove entries, services back to automatic
             // surrounding line breaks. An empty result, or one that already holds the ACE, leaves
             // the service unchanged, so repeated Install runs add the ACE only once.
             var sd = Installer.Capture("sc.exe", "sdshow " + service).Trim();
-            if (sd.Length == 0 || sd.Contains("(A;;RPWPLCLO;;;IU)")) return;
             const string ace = "(A;;RPWPLCLO;;;IU)";
+            if (sd.Length == 0 || sd.Contains(ace)) return;
             // The ACE has to go into the DACL, which ends where the SACL part "S:" begins:
             // "D:(A;;CC;;;SY)S:(AU;FA;WP;;;WD)" becomes
             // "D:(A;;CC;;;SY)(A;;RPWPLCLO;;;IU)S:(AU;FA;WP;;;WD)". With no "S:" after the start,
             // the ACE is appended at the end.
-            int gap = sd.IndexOf("S:", StringComparison.Ordinal);
-            var set = gap > 0 ? sd.Substring(0, gap) + ace + sd.Substring(gap) : sd + ace;
-            Installer.Run("sc.exe", "sdset " + service + " " + set, false);
+            int saclStart = sd.IndexOf("S:", StringComparison.Ordinal);
+            var updated = saclStart > 0 ? sd.Substring(0, saclStart) + ace + sd.Substring(saclStart) : sd + ace;
+            Installer.Run("sc.exe", "sdset " + service + " " + updated, false);
         }
 
         // ---- launching ----
@@ -196,7 +196,7 @@ NVSlim --uninstall           remove entries, services back to automatic
             var t = Targets.FirstOrDefault(x => x.Id == id);
             if (t == null)
             {
-                MessageBox_Show("Unknown program \"" + id + "\". Use nvcp or nvapp.");
+                ShowMessage("Unknown program \"" + id + "\". Use nvcp or nvapp.");
                 return 2;
             }
             bool first;
@@ -249,12 +249,12 @@ NVSlim --uninstall           remove entries, services back to automatic
 
                 Open(t);
 
-                System.Windows.Forms.NotifyIcon tray_icon = null;
+                System.Windows.Forms.NotifyIcon trayIcon = null;
                 // The tray icon exists only while this method waits and is disposed in the finally
                 // block even if the waiting throws.
                 if (tray)
                 {
-                    tray_icon = new System.Windows.Forms.NotifyIcon
+                    trayIcon = new System.Windows.Forms.NotifyIcon
                     {
                         Icon = System.Drawing.Icon.ExtractAssociatedIcon(Paths.Exe),
                         Text = "NVSlim: " + t.Title + " open",
@@ -278,7 +278,7 @@ NVSlim --uninstall           remove entries, services back to automatic
                     while (Running(t) || Targets.Any(o => o != t && o.Services.Any(started.Contains) && Running(o)))
                         Thread.Sleep(2000);
                 }
-                finally { if (tray_icon != null) tray_icon.Dispose(); }
+                finally { if (trayIcon != null) trayIcon.Dispose(); }
 
                 // Stop errors are swallowed, so a service that is already stopping or gone does
                 // not change the result.
@@ -317,10 +317,10 @@ NVSlim --uninstall           remove entries, services back to automatic
             var exe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                 @"NVIDIA Corporation\NVIDIA app\CEF\NVIDIA app.exe");
             if (File.Exists(exe)) Process.Start(exe);
-            else MessageBox_Show("The NVIDIA App is not installed.");
+            else ShowMessage("The NVIDIA App is not installed.");
         }
 
-        static void MessageBox_Show(string text)
+        static void ShowMessage(string text)
         {
             System.Windows.Forms.MessageBox.Show(text, "NVSlim");
         }
