@@ -79,9 +79,9 @@ namespace NVSlim
 
         public SourcePage(Wizard w, BuildOptions o) : base(w, o)
         {
-            var top1 = Add(new FlowLayoutPanel { WrapContents = false, BackColor = Theme.Page }, 12, 18, 530, 20);
-            var top3 = Add(new FlowLayoutPanel { WrapContents = false, BackColor = Theme.Page }, 12, 42, 530, 20);
-            Pair(top1, "Graphics Hardware:", hw, 12);
+            var hardwareRow = Add(new FlowLayoutPanel { WrapContents = false, BackColor = Theme.Page }, 12, 18, 530, 20);
+            var driverRow = Add(new FlowLayoutPanel { WrapContents = false, BackColor = Theme.Page }, 12, 42, 530, 20);
+            Pair(hardwareRow, "Graphics Hardware:", hw, 12);
             pick.Text = "Change GPU..."; pick.AutoSize = true; pick.Visible = false;
             pick.Margin = new Padding(0);
             // Lists every detected GPU with its PCI id and driver state, ticks the current one and
@@ -94,26 +94,24 @@ namespace NVSlim
                 menu = new ContextMenuStrip();
                 foreach (var g in gpus)
                 {
-                    var gg = g;
-                    var item = new ToolStripMenuItem(gg.Name + "  [" + gg.PciId + "]  " + (gg.DriverVersion.Length > 0 ? "driver " + gg.DriverVersion : "no driver"));
-                    // The object casts force reference comparison, so only the very instance held
-                    // in W.Gpu is ticked.
-                    item.Checked = (object)gg == (object)W.Gpu;
-                    item.Click += delegate { ShowGpu(gg); };
+                    var item = new ToolStripMenuItem(g.Name + "  [" + g.PciId + "]  " + (g.DriverVersion.Length > 0 ? "driver " + g.DriverVersion : "no driver"));
+                    // Only the very instance held in W.Gpu is ticked.
+                    item.Checked = g == W.Gpu;
+                    item.Click += delegate { ShowGpu(g); };
                     menu.Items.Add(item);
                 }
                 menu.Show(pick, new Point(0, pick.Height));
             };
-            top1.Controls.Add(pick);
+            hardwareRow.Controls.Add(pick);
             var rescan = new LinkLabel { Text = "Rescan", AutoSize = true, Margin = new Padding(8, 0, 0, 0) };
             rescan.LinkClicked += delegate { Detect(); };
-            top1.Controls.Add(rescan);
+            hardwareRow.Controls.Add(rescan);
 
-            Pair(top3, "Current Driver:", drvVer, 18);
-            Pair(top3, "DCH:", dch, 14);
-            Pair(top3, "64-Bit:", x64, 14);
-            Pair(top3, "Mobile:", mobile, 14);
-            Pair(top3, "Studio:", studioNow, 0);
+            Pair(driverRow, "Current Driver:", drvVer, 18);
+            Pair(driverRow, "DCH:", dch, 14);
+            Pair(driverRow, "64-Bit:", x64, 14);
+            Pair(driverRow, "Mobile:", mobile, 14);
+            Pair(driverRow, "Studio:", studioNow, 0);
 
             file.AccessibleName = "Driver file";
             folder.AccessibleName = "Driver folder";
@@ -130,11 +128,11 @@ namespace NVSlim
 
             Add(rFile, 18, 182, 220, 20);
             Add(file, 34, 202, 352, 22);
-            var browse = Add(Theme.BigButton("Browse..."), 390, 201, 72, 24);
+            var browseFile = Add(Theme.BigButton("Browse..."), 390, 201, 72, 24);
 
             Add(rFolder, 18, 240, 220, 20);
             Add(folder, 34, 260, 352, 22);
-            var browse2 = Add(Theme.BigButton("Browse..."), 390, 259, 72, 24);
+            var browseFolder = Add(Theme.BigButton("Browse..."), 390, 259, 72, 24);
 
             Add(cdn, 18, 300, 520, 20);
 
@@ -175,7 +173,7 @@ namespace NVSlim
                 var d = Selected();
                 if (d != null && d.DetailsUrl.Length > 0) Process.Start(d.DetailsUrl);
             };
-            browse.Click += delegate { var f = Wizard.Browse(this, file.Text, false, "NVIDIA or AMD driver (*.exe)|*.exe"); if (f != null) { file.Text = f; rFile.Checked = true; } };
+            browseFile.Click += delegate { var f = Wizard.Browse(this, file.Text, false, "NVIDIA or AMD driver (*.exe)|*.exe"); if (f != null) { file.Text = f; rFile.Checked = true; } };
             // Files dragged over the page are accepted as a copy; anything else is refused.
             DragEventHandler enter = delegate (object s, DragEventArgs e) { e.Effect = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None; };
             // Only the first dropped path is used: a directory fills the folder box, an .exe fills
@@ -196,7 +194,7 @@ namespace NVSlim
                 foreach (Control ch in c.Controls) allow(ch);
             };
             allow(this);
-            browse2.Click += delegate { var f = Wizard.Browse(this, folder.Text, true, null); if (f != null) { folder.Text = f; rFolder.Checked = true; } };
+            browseFolder.Click += delegate { var f = Wizard.Browse(this, folder.Text, true, null); if (f != null) { folder.Text = f; rFolder.Checked = true; } };
             // Typing selects the matching source, but clearing the box does not change the
             // selection.
             file.TextChanged += delegate { if (file.Text.Length > 0) rFile.Checked = true; };
@@ -284,9 +282,9 @@ namespace NVSlim
         {
             var g = W.Gpu;
             var prodName = O.Product;
-            var st = studio.Checked;
+            var wantStudio = studio.Checked;
             var all = showAll.Checked;
-            var dch = O.Dch;
+            var wantDch = O.Dch;
             var beta = O.Beta;
             var id = ++loadId;
             best.Text = "(looking up...)";
@@ -318,11 +316,11 @@ namespace NVSlim
                         if (p == null && g != null && !g.Manual) p = Catalog.Find(g.Name);
                         if (p != null)
                         {
-                            found = Catalog.Drivers(p, st, dch, beta || all, all ? 100 : 20);
+                            found = Catalog.Drivers(p, wantStudio, wantDch, beta || all, all ? 100 : 20);
                             matched = p.Name;
                         }
                         if (found.Count > 0) top = found[0];
-                        else if (g != null && !st) top = Catalog.LatestForDevice(g.DeviceId, dch);
+                        else if (g != null && !wantStudio) top = Catalog.LatestForDevice(g.DeviceId, wantDch);
                     }
                 }
                 catch (Exception ex) { error = ex.Message; }
