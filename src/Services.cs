@@ -237,8 +237,7 @@ NVSlim --uninstall           remove entries, services back to automatic
                             System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
                         // Exit code 1 after the warning; the program is not opened, and services
                         // started for it are stopped again.
-                        foreach (var s in started)
-                            try { using (var sc = new ServiceController(s)) sc.Stop(); } catch (Exception) { }
+                        Stop(started);
                         return 1;
                     }
                 }
@@ -280,18 +279,23 @@ NVSlim --uninstall           remove entries, services back to automatic
                 }
                 finally { if (trayIcon != null) trayIcon.Dispose(); }
 
-                // Stop errors are swallowed, so a service that is already stopping or gone does
-                // not change the result.
-                foreach (var name in started)
-                {
-                    try
-                    {
-                        using (var sc = new ServiceController(name))
-                            if (sc.Status == ServiceControllerStatus.Running) sc.Stop();
-                    }
-                    catch (Exception) { }
-                }
+                Stop(started);
                 return 0;
+            }
+        }
+
+        static void Stop(List<string> started)
+        {
+            // Stop errors are swallowed, so a service that is already stopping or gone does
+            // not change the result.
+            foreach (var name in started)
+            {
+                try
+                {
+                    using (var sc = new ServiceController(name))
+                        if (sc.Status == ServiceControllerStatus.Running) sc.Stop();
+                }
+                catch (Exception) { }
             }
         }
 
